@@ -1,0 +1,18 @@
+namespace QuareBex.Models
+{
+    public class LoginData
+    {
+        public int ID
+        {
+            get; set;
+        }
+        public bool IsLoggedIn
+        {
+            get; set;
+        }
+        public string? Uid
+        {
+            get; set;
+        }
+    }
+}

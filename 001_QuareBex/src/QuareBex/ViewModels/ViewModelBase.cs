@@ -1,0 +1,7 @@
+using ReactiveUI;
+
+namespace QuareBex.ViewModels;
+
+public class ViewModelBase : ReactiveObject
+{
+}

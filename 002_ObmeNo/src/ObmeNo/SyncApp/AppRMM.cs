@@ -1,0 +1,211 @@
+using ObmeNo.Dir;
+using System.Diagnostics;
+using System.Text.RegularExpressions;
+using System.Threading.Tasks;
+using System;
+using System.IO;
+using System.ServiceProcess;
+using ObmeNo.Conn;
+
+
+namespace ObmeNo.SyncApp
+{
+    public class AppRMM
+    {
+        static string authToken;
+        public async Task<bool> Win_x86_RMMinstalling()
+        {
+            bool HYdownloaded = false;
+
+            await Task.Run(async () =>
+            {
+                string mainDir = DirectoryManager.Local86AppPath() ?? "";
+                string GuardDir = DirectoryManager.Main360Guardx86() ?? "";
+                string InstallerRMMexe = "obmeno-rmm-agent-v2.6.2-windows-amd64.exe";
+                string command = $"cd {GuardDir} && {InstallerRMMexe} /VERYSILENT /SUPPRESSMSGBOXES /DIR=\"{mainDir}RMM\\\" && ping 127.0.0.1 -n 5 ";
+                ProcessStartInfo pStartInfo = new ProcessStartInfo();
+                pStartInfo.FileName = "cmd.exe";
+                pStartInfo.CreateNoWindow = true;
+                pStartInfo.UseShellExecute = false;
+                pStartInfo.RedirectStandardOutput = true;
+                pStartInfo.RedirectStandardError = true;
+                pStartInfo.WindowStyle = ProcessWindowStyle.Hidden;
+                pStartInfo.Arguments = "/c " + command;
+                var p = Process.Start(pStartInfo);
+                var s = p.StandardOutput.ReadToEnd();
+                Debug.WriteLine(s);
+                s = p.StandardError.ReadToEnd();
+                Debug.WriteLine(s);
+                p.WaitForExit();
+                HYdownloaded = true;
+            });
+            return HYdownloaded;
+        }
+
+        public async Task<string> Win_x86_RMMinstalling_activation(string token)
+        {
+            string Ret_stat = string.Empty;
+            GetRMM.Token = token;
+            string mainDir = DirectoryManager.Local86AppPath() ?? "";
+            string baseURL = "https://api.rmm-server.example";
+            string buildIn = $"{mainDir}RMM\\";
+            string agentExe = $"{buildIn}obmenormmagent.exe";
+
+            string command =
+            $"\"{agentExe}\" -m install --api {baseURL} --client-id {GetRMM.clientID} --site-id {GetRMM.siteID} --agent-type {GetRMM.agentType} --auth *** --rdp {GetRMM.rdp}";
+
+            Trace.WriteLine(command ?? "");
+
+            ProcessStartInfo pStartInfo = new ProcessStartInfo();
+            pStartInfo.FileName = agentExe;
+            pStartInfo.CreateNoWindow = true;
+            pStartInfo.UseShellExecute = false;
+            pStartInfo.RedirectStandardOutput = true;
+            pStartInfo.RedirectStandardError = true;
+            pStartInfo.WindowStyle = ProcessWindowStyle.Hidden;
+            pStartInfo.ArgumentList.Add("-m");
+            pStartInfo.ArgumentList.Add("install");
+            pStartInfo.ArgumentList.Add("--api");
+            pStartInfo.ArgumentList.Add(baseURL);
+            pStartInfo.ArgumentList.Add("--client-id");
+            pStartInfo.ArgumentList.Add(GetRMM.clientID ?? string.Empty);
+            pStartInfo.ArgumentList.Add("--site-id");
+            pStartInfo.ArgumentList.Add(GetRMM.siteID ?? string.Empty);
+            pStartInfo.ArgumentList.Add("--agent-type");
+            pStartInfo.ArgumentList.Add(GetRMM.agentType ?? string.Empty);
+            pStartInfo.ArgumentList.Add("--auth");
+            pStartInfo.ArgumentList.Add(GetRMM.Token ?? string.Empty);
+            pStartInfo.ArgumentList.Add("--rdp");
+            pStartInfo.ArgumentList.Add(GetRMM.rdp ?? string.Empty);
+            var p = Process.Start(pStartInfo);
+            string s = p.StandardOutput.ReadToEnd();
+            string ret = Convert.ToString(Regex.Match(s, "Installer token has expired"));
+            if (!ret.Equals(string.Empty))
+            {
+                Ret_stat = "Expired";
+                File.WriteAllText("activation", Ret_stat);
+
+            }
+            else
+            {
+                Ret_stat = "Success";
+            }
+
+            Debug.WriteLine(s);
+            s = p.StandardError.ReadToEnd();
+            Debug.WriteLine(s);
+            p.WaitForExit();
+            GetRMM.RmmActivationRun = false;
+            GetRMM.agentType = string.Empty;
+            GetRMM.clientID = string.Empty;
+            GetRMM.rdp = string.Empty;
+            GetRMM.siteID = string.Empty;
+            return Ret_stat;
+        }
+
+        public async Task<bool> IsRMMinstall()
+        {
+            bool isTaltedexRMM = false;
+            await Task.Run(() =>
+            {
+                string mainDir = DirectoryManager.Local86AppPath() ?? "";
+                string GuardDir = $"{mainDir}RMM\\";
+                string command = $"cd {GuardDir} && dir";
+                ProcessStartInfo pStartInfo = new ProcessStartInfo();
+                pStartInfo.FileName = "cmd.exe";
+                pStartInfo.CreateNoWindow = true;
+                pStartInfo.UseShellExecute = false;
+                pStartInfo.RedirectStandardOutput = true;
+                pStartInfo.RedirectStandardError = true;
+                pStartInfo.WindowStyle = ProcessWindowStyle.Hidden;
+                pStartInfo.Arguments = "/c " + command;
+                var p = Process.Start(pStartInfo);
+                string s = p.StandardOutput.ReadToEnd();
+                string RMM = Convert.ToString(Regex.Match(s, "obmenormmagent\\.exe"));
+                string RMM2 = Convert.ToString(Regex.Match(s, "unins000\\.exe"));
+                if (!RMM.Equals(string.Empty))
+                {
+                    if (!RMM2.Equals(string.Empty))
+                    {
+                        Debug.WriteLine("RMM ready..");
+                        isTaltedexRMM = true;
+                    }
+                }
+                s = p.StandardError.ReadToEnd();
+                Debug.WriteLine(s);
+                p.WaitForExit();
+            });
+            return isTaltedexRMM;
+        }
+
+        public async Task Win_x86_RMM_START()
+        {
+            ServiceController controller = new ServiceController("mesh agent");
+            controller.Start();
+        }
+        public async Task Win_x86_RMM_STOP()
+        {
+            ServiceController controller = new ServiceController("mesh agent");
+            controller.Stop();
+        }
+
+        public async Task<bool> IsRMMagentrunning()
+        {
+            bool isTaltedexRMM = false;
+            string mainDirMeshAgent = DirectoryManager.Local86MeshAgent() ?? "";
+            string command = "cd " + mainDirMeshAgent + " && meshagent.exe state";
+            await Task.Run(() =>
+            {
+                ProcessStartInfo pStartInfo = new ProcessStartInfo();
+                pStartInfo.FileName = "cmd.exe";
+                pStartInfo.CreateNoWindow = true;
+                pStartInfo.UseShellExecute = false;
+                pStartInfo.RedirectStandardOutput = true;
+                pStartInfo.RedirectStandardError = true;
+                pStartInfo.WindowStyle = ProcessWindowStyle.Hidden;
+                pStartInfo.Arguments = "/c " + command;
+                var p = Process.Start(pStartInfo);
+                string s = p.StandardOutput.ReadToEnd();
+                string RMM = Convert.ToString(Regex.Match(s, "RUNNING"));
+                if (!RMM.Equals(string.Empty))
+                {
+                    Debug.WriteLine("meshagent running");
+                    isTaltedexRMM = true;
+                }
+                s = p.StandardError.ReadToEnd();
+                Debug.WriteLine(s);
+                p.WaitForExit();
+            });
+            return isTaltedexRMM;
+        }
+
+        public async Task<bool> IsRMMmeshagentInstall()
+        {
+            bool isTaltedexRMM = false;
+            string mainDirMeshAgent = DirectoryManager.Local86AppPath() + "RMM";
+            string command = "cd " + mainDirMeshAgent + " && dir";
+            await Task.Run(async () =>
+            {
+                ProcessStartInfo pStartInfo = new ProcessStartInfo();
+                pStartInfo.FileName = "cmd.exe";
+                pStartInfo.CreateNoWindow = true;
+                pStartInfo.UseShellExecute = false;
+                pStartInfo.RedirectStandardOutput = true;
+                pStartInfo.RedirectStandardError = true;
+                pStartInfo.WindowStyle = ProcessWindowStyle.Hidden;
+                pStartInfo.Arguments = "/c " + command;
+                var p = Process.Start(pStartInfo);
+                string s = p.StandardOutput.ReadToEnd();
+                string meshagentExe = Convert.ToString(Regex.Match(s, "meshagent\\.exe"));
+                if (!meshagentExe.Equals(string.Empty))
+                {
+                    isTaltedexRMM = true;
+                }
+                s = p.StandardError.ReadToEnd();
+                Debug.WriteLine(s);
+                p.WaitForExit();
+            });
+            return isTaltedexRMM;
+        }
+    }
+}
