@@ -161,7 +161,9 @@ public partial class App : Application, INotifyPropertyChanged
         
                 DbLite.appUpdate(DbLite.GetDatabaseInstance(), aUpdate);
                 /* Store database */
-                    
+                CheckAppRunning();
+                if (!GetStatus.IsAppExitOnTray)
+                {
                 AppActivity runStatus = new AppActivity()
                 {
                     ID = AppVersion.AppID,
@@ -171,6 +173,7 @@ public partial class App : Application, INotifyPropertyChanged
                 };
                     
                 DbLite.appActivity(DbLite.GetDatabaseInstance(), runStatus);
+                }
             }
             else
             {
@@ -218,7 +221,6 @@ public partial class App : Application, INotifyPropertyChanged
 
         GetStatus.IsAppExit = false;
         OtherApp();
-        CheckAppRunning();
     }
 
     private void OtherApp()

@@ -3,7 +3,6 @@ using System.Runtime.Intrinsics.Arm;
 using ObmeNo.AppInfo;
 using ObmeNo.Dir;
 using ObmeNo.Log;
-using ObmeNo.Sync.Login.Services;
 
 namespace ObmeNo.SyncApp;
 

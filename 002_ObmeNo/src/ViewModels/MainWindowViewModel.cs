@@ -4,6 +4,7 @@ using Avalonia.Controls.Primitives;
 using DynamicData;
 using FirebaseAdmin;
 using FirebaseAdmin.Auth;
+using ObmeNo.AppInfo;
 using ObmeNo.Conn;
 using ObmeNo.Dir;
 using ObmeNo.Encdec;
@@ -104,7 +105,9 @@ public class MainWindowViewModel : ViewModelBase
         Trace.WriteLine("ExecuteLoginCommand....");
 
         var app = await firebaseInit.InitWithCredentialJson(true);
-        firebaseInit.GetInfoApp();
+        await firebaseInit.GetInfoApp();
+        PromptUpdateIsVisible = AppVersion.IsAppUpdate;
+        MainFrameIsVisible = !AppVersion.IsAppUpdate;
         firebaseInit.GetRMMParameter();
 
 
@@ -676,6 +679,7 @@ public class MainWindowViewModel : ViewModelBase
     {
         HelpReport.LogInfo("Update NO");
         MainFrameIsVisible = true;
+        PromptUpdateIsVisible = false;
     }
     #endregion
 
@@ -711,6 +715,27 @@ public class MainWindowViewModel : ViewModelBase
             IsButtonExitEnabled = false;
             PromptUpdateIsVisible = false;
         }
+    }
+
+    bool _mainFrameIsVisible;
+    public bool MainFrameIsVisible
+    {
+        get { return _mainFrameIsVisible; }
+        set { this.RaiseAndSetIfChanged(ref _mainFrameIsVisible, value); }
+    }
+
+    bool _promptExitIsVisible;
+    public bool PromptExitIsVisible
+    {
+        get { return _promptExitIsVisible; }
+        set { this.RaiseAndSetIfChanged(ref _promptExitIsVisible, value); }
+    }
+
+    bool _promptUpdateIsVisible;
+    public bool PromptUpdateIsVisible
+    {
+        get { return _promptUpdateIsVisible; }
+        set { this.RaiseAndSetIfChanged(ref _promptUpdateIsVisible, value); }
     }
 
     private bool _isButtonExitEnabled;

@@ -1,4 +1,4 @@
-using QuareBex.Conn;
+using ObmeNo.Conn;
 using QuareBex.Dir;
 using QuareBex.Models;
 using System;

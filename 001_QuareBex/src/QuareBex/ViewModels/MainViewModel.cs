@@ -1,5 +1,6 @@
 using Avalonia.Controls;
-using QuareBex.Conn;
+using ObmeNo.Conn;
+using ObmeNo.ViewModels;
 using QuareBex.Dir;
 using QuareBex.Lib;
 using QuareBex.Models;

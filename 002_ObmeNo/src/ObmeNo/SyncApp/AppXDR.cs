@@ -5,7 +5,6 @@ using System.ServiceProcess;
 using System.Text.RegularExpressions;
 using ObmeNo.Dir;
 using ObmeNo.Log;
-using ObmeNo.AppWebView.S2;
 
 namespace ObmeNo.SyncApp;
 

@@ -5,7 +5,6 @@ using System;
 using System.Diagnostics;
 using System.Threading.Tasks;
 using ObmeNo.AppInfo;
-using ObmeNo.AppInfo.AppUpdate.Model;
 using ObmeNo.Dir;
 
 namespace ObmeNo.SyncApp;

@@ -1,12 +1,7 @@
 using Avalonia.Data;
 using ObmeNo.Log;
-using ObmeNo.Objects;
-using ObmeNo.Queries.Data;
-using ObmeNo.SyncApp.Ui;
-using ObmeNo.SyncApp.Ui.Content;
 using Microsoft.Win32;
 using Newtonsoft.Json;
-using Google.Apis.Storage.v1.Data;
 using System;
 using System.IO;
 using System.Net.Http;
@@ -24,7 +19,7 @@ namespace ObmeNo.SyncApp.Api
 {
     public class XDRapi
     {
-        private static string baseUrl = "https://xdr-manager.example:55000/";
+        private static string baseUrl = Environment.GetEnvironmentVariable("XDR_MANAGER_URL") ?? "https://xdr-manager.example:55000/";
         private static string loginEndpoint = "security/user/authenticate?raw=true";
         private static string basicAuthEncodedCredential = "<BASIC_AUTH_CREDENTIAL>";
         private static string token = "";
@@ -94,7 +89,7 @@ namespace ObmeNo.SyncApp.Api
 
         public async Task<bool> SearchAgent(string agentName)
         {
-            string apiUrl = $"https://xdr-manager.example:55000/agents?search=";
+            string apiUrl = $"{baseUrl}agents?search=";
             string bearerToken = token;
             bool result = false;
 
@@ -148,7 +143,7 @@ namespace ObmeNo.SyncApp.Api
 
         private async Task<bool> SearchGroup(string groupStr)
         {
-            string apiUrl = $"https://xdr-manager.example:55000/groups?search=";
+            string apiUrl = $"{baseUrl}groups?search=";
             string bearerToken = token;
             bool result = false;
 
@@ -192,7 +187,7 @@ namespace ObmeNo.SyncApp.Api
 
         public async Task<string> GetAgentDataById(string agentId)
         {
-            string apiUrl = $"https://xdr-manager.example:55000/agents/" + agentId + "/key";
+            string apiUrl = $"{baseUrl}agents/" + agentId + "/key";
             string bearerToken = token;
             string result = string.Empty; ;
 
@@ -248,7 +243,7 @@ namespace ObmeNo.SyncApp.Api
             try
             {
                 string jsonPayload = "{\"group_id\":\"" + groupStr + "\"}";
-                string apiUrl = $"https://xdr-manager.example:55000/groups";
+                string apiUrl = $"{baseUrl}groups";
 
                 var handler = new HttpClientHandler
                 {
@@ -281,7 +276,7 @@ namespace ObmeNo.SyncApp.Api
 
         public async Task AssignAgentToGroup(string agentId, string groupId)
         {
-            string apiUrl = $"https://xdr-manager.example:55000/agents/group?agents_list=" + agentId + "&group_id=" + groupId;
+            string apiUrl = $"{baseUrl}agents/group?agents_list=" + agentId + "&group_id=" + groupId;
 
             var handler = new HttpClientHandler
             {

@@ -1,4 +1,4 @@
-namespace QuareBex.Models
+namespace ObmeNo.Models
 {
     public class LoginData
     {

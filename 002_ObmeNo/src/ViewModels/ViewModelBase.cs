@@ -1,6 +1,6 @@
 using ReactiveUI;
 
-namespace QuareBex.ViewModels;
+namespace ObmeNo.ViewModels;
 
 public class ViewModelBase : ReactiveObject
 {

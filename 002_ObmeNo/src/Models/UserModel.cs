@@ -1,0 +1,13 @@
+namespace ObmeNo.Models
+{
+    public static class UserModel
+    {
+        public static string? Email { get; set; }
+        public static string? tfaID { get; set; }
+        public static string? Address { get; set; }
+        public static string? DNS { get; set; }
+        public static string? FirstName { get; set; }
+        public static string? LastName { get; set; }
+        public static string? _Description { get; set; }
+    }
+}

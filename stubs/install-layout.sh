@@ -1,0 +1,47 @@
+#!/usr/bin/env bash
+# Stand-in for the product's Windows installer -- not the real installer.
+# Run it from the folder where ObmeNo will be started. DirectoryManager's Windows paths
+# (ProgramFilesX86 + "\ObmeNo 360 Guard\...") are relative names with literal backslashes
+# here, so each installed folder is ONE folder in the working directory:
+#   \ObmeNo 360 Guard\360Guard\          ObmeNo's build output + launcher ObmeNo360Guard.exe
+#   \ObmeNo 360 Guard\360Guard\Updater\  QuareBex's build output + launcher TaltedexUpdate.exe
+#   \ObmeNo 360 Guard\RMM\               (with --rmm) empty obmenormmagent.exe and unins000.exe,
+#                                        as the RMM installer leaves the folder
+# Usage: stubs/install-layout.sh [--rmm]   (build both projects first)
+set -euo pipefail
+
+root="$(cd "$(dirname "${BASH_SOURCE[0]}")/.." && pwd)"
+rmm=0
+for a in "$@"; do
+  case "$a" in
+    --rmm) rmm=1 ;;
+    *) echo "usage: $0 [--rmm]" >&2; exit 1 ;;
+  esac
+done
+
+# install_build SRC_BUILD_DIR DEST_FOLDER APPHOST NEW_NAME
+install_build() {
+  local src="$root/$1" dest="$2"
+  if [[ ! -f $src/$3 ]]; then
+    echo "install-layout: $src/$3 not found; build the project first" >&2
+    exit 1
+  fi
+  mkdir -p -- "$dest"
+  cp -a -- "$src/." "$dest/"
+  # NEW_NAME is a launcher that starts the program from this folder, as Windows resolves
+  # "\ObmeNo 360 Guard\..." from the drive root wherever the program was started.
+  printf '#!/usr/bin/env bash\ncd %q && exec -a %q %q "$@"\n' "$PWD" "$4" "$PWD/$dest$3" > "$dest/$4"
+  chmod +x -- "$dest/$4"
+  echo "installed $1 -> $PWD/$dest ($4)"
+}
+
+install_build 002_ObmeNo/src/bin/Debug/net10.0 '\ObmeNo 360 Guard\360Guard\' ObmeNo ObmeNo360Guard.exe
+install_build 001_QuareBex/src/bin/Debug/net10.0 '\ObmeNo 360 Guard\360Guard\Updater\' QuareBex TaltedexUpdate.exe
+
+if ((rmm)); then
+  rmmdir='\ObmeNo 360 Guard\RMM\'
+  mkdir -p -- "$rmmdir"
+  : > "$rmmdir/obmenormmagent.exe"
+  : > "$rmmdir/unins000.exe"
+  echo "installed RMM layout -> $PWD/$rmmdir"
+fi

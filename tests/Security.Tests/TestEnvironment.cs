@@ -1,0 +1,56 @@
+using Avalonia;
+using Avalonia.Headless;
+using Avalonia.ReactiveUI;
+using ObmeNo.Conn;
+using Xunit;
+
+[assembly: AvaloniaTestApplication(typeof(Security.Tests.TestEnvironment))]
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Security.Tests;
+
+// One stand-in server, one data.db and one working folder for all tests, set up before the program's code runs
+public static class TestEnvironment
+{
+    private static readonly Lazy<LocalServer.Server> server = new(Start);
+
+    public static LocalServer.Server Server => server.Value;
+
+    public static AppBuilder BuildAvaloniaApp()
+    {
+        _ = Server;
+        return AppBuilder.Configure<ObmeNo.App>().UseReactiveUI().UseHeadless(new AvaloniaHeadlessPlatformOptions());
+    }
+
+    private static LocalServer.Server Start()
+    {
+        string work = Directory.CreateTempSubdirectory("obmeno-tests").FullName;
+        string stubs = AppContext.BaseDirectory;
+        while (!File.Exists(Path.Combine(stubs, "stubs", "cmd.exe")))
+        {
+            stubs = Path.GetDirectoryName(stubs.TrimEnd('/'));
+        }
+        Environment.SetEnvironmentVariable("PATH", Path.Combine(stubs, "stubs") + ":" + Environment.GetEnvironmentVariable("PATH"));
+
+        var local = new LocalServer.Server(Path.Combine(AppContext.BaseDirectory, "data.json"));
+        local.Start();
+        string host = "127.0.0.1:" + local.Port;
+        Environment.SetEnvironmentVariable("FIREBASE_AUTH_EMULATOR_HOST", host);
+        Environment.SetEnvironmentVariable("FIRESTORE_EMULATOR_HOST", host);
+        Environment.SetEnvironmentVariable("XDR_MANAGER_URL", local.BaseUrl);
+
+        Directory.SetCurrentDirectory(work);
+        DbLite.AppLocalDataDB = Path.Combine(work, "data.db");
+        ObmeNo.AppTest.E2ETest.DebugTest = true;
+        return local;
+    }
+
+    public static async Task WaitFor(Func<bool> condition, int seconds = 20)
+    {
+        for (int i = 0; i < seconds * 10 && !condition(); i++)
+        {
+            await Task.Delay(100);
+        }
+        Assert.True(condition());
+    }
+}
