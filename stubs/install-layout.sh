@@ -7,15 +7,18 @@
 #   \ObmeNo 360 Guard\360Guard\Updater\  QuareBex's build output + launcher TaltedexUpdate.exe
 #   \ObmeNo 360 Guard\RMM\               (with --rmm) empty obmenormmagent.exe and unins000.exe,
 #                                        as the RMM installer leaves the folder
-# Usage: stubs/install-layout.sh [--rmm]   (build both projects first)
+#   \ObmeNo 360 Guard\XDR\               (with --xdr) empty agent-auth.exe and manage_agents.exe, and the
+#                                        agent's ossec.conf (the name "\ObmeNo 360 Guard\XDR\ossec.conf")
+# Usage: stubs/install-layout.sh [--rmm] [--xdr]   (build both projects first)
 set -euo pipefail
 
 root="$(cd "$(dirname "${BASH_SOURCE[0]}")/.." && pwd)"
-rmm=0
+rmm=0 xdr=0
 for a in "$@"; do
   case "$a" in
     --rmm) rmm=1 ;;
-    *) echo "usage: $0 [--rmm]" >&2; exit 1 ;;
+    --xdr) xdr=1 ;;
+    *) echo "usage: $0 [--rmm] [--xdr]" >&2; exit 1 ;;
   esac
 done
 
@@ -30,7 +33,7 @@ install_build() {
   cp -a -- "$src/." "$dest/"
   # NEW_NAME is a launcher that starts the program from this folder, as Windows resolves
   # "\ObmeNo 360 Guard\..." from the drive root wherever the program was started.
-  printf '#!/usr/bin/env bash\ncd %q && exec -a %q %q "$@"\n' "$PWD" "$4" "$PWD/$dest$3" > "$dest/$4"
+  printf '#!/usr/bin/env bash\ncd %q && exec -a %q %q "$@"\n' "$PWD" "$4" "$PWD/$dest/$3" > "$dest/$4"
   chmod +x -- "$dest/$4"
   echo "installed $1 -> $PWD/$dest ($4)"
 }
@@ -44,4 +47,13 @@ if ((rmm)); then
   : > "$rmmdir/obmenormmagent.exe"
   : > "$rmmdir/unins000.exe"
   echo "installed RMM layout -> $PWD/$rmmdir"
+fi
+
+if ((xdr)); then
+  xdrdir='\ObmeNo 360 Guard\XDR\'
+  mkdir -p -- "$xdrdir"
+  : > "$xdrdir/agent-auth.exe"
+  : > "$xdrdir/manage_agents.exe"
+  printf '<ossec_config>\n  <client>\n    <server><address>127.0.0.1</address></server>\n  </client>\n</ossec_config>\n' > "${xdrdir}ossec.conf"
+  echo "installed XDR agent layout -> $PWD/$xdrdir"
 fi

@@ -19,7 +19,7 @@ public static class TestEnvironment
     public static AppBuilder BuildAvaloniaApp()
     {
         _ = Server;
-        return AppBuilder.Configure<ObmeNo.App>().UseReactiveUI().UseHeadless(new AvaloniaHeadlessPlatformOptions());
+        return AppBuilder.Configure<ObmeNo.App>().UseReactiveUI().UseSkia().UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false });
     }
 
     private static LocalServer.Server Start()
@@ -39,10 +39,24 @@ public static class TestEnvironment
         Environment.SetEnvironmentVariable("FIRESTORE_EMULATOR_HOST", host);
         Environment.SetEnvironmentVariable("XDR_MANAGER_URL", local.BaseUrl);
 
+        // DirectoryManager's Windows paths become names in this folder: its local data, XDR and install folders
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(work, "local"));
         Directory.SetCurrentDirectory(work);
         DbLite.AppLocalDataDB = Path.Combine(work, "data.db");
         ObmeNo.AppTest.E2ETest.DebugTest = true;
         return local;
+    }
+
+    public static ObmeNo.ViewModels.MainWindowViewModel Login(string email, string password, bool remember = false)
+        => Login(new ObmeNo.ViewModels.MainWindowViewModel(), email, password, remember);
+
+    public static ObmeNo.ViewModels.MainWindowViewModel Login(ObmeNo.ViewModels.MainWindowViewModel vm, string email, string password, bool remember = false)
+    {
+        vm.IsRememberMe = remember;
+        vm.UsernameN = email;
+        vm.Password = password;
+        vm.LoginCommand.Execute(null);
+        return vm;
     }
 
     public static async Task WaitFor(Func<bool> condition, int seconds = 20)
