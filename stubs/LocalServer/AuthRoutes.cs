@@ -2,15 +2,12 @@
 // FIREBASE_AUTH_EMULATOR_HOST=127.0.0.1:PORT): accounts:signInWithPassword and accounts:lookup.
 // Accounts come from "users" in the data file. Any API key and any Authorization header are accepted.
 using System.Net;
-using System.Text;
 using System.Text.Json.Nodes;
 
 namespace LocalServer;
 
 public sealed partial class Server
 {
-    readonly Dictionary<string, string> idTokens = new(); // idToken -> uid
-
     Reply Auth(HttpListenerRequest req, string path, string body)
     {
         string route = path["/identitytoolkit.googleapis.com/v1/".Length..];
@@ -32,8 +29,7 @@ public sealed partial class Server
         if ((string?)user["password"] != password) return AuthError("INVALID_PASSWORD");
 
         string uid = (string)user["uid"]!;
-        string idToken = IdToken(uid, (string)user["email"]!);
-        idTokens[idToken] = uid;
+        string idToken = NewToken();
         return Json(200, new JsonObject
         {
             ["kind"] = "identitytoolkit#VerifyPasswordResponse",
@@ -49,39 +45,12 @@ public sealed partial class Server
 
     Reply Lookup(JsonObject json)
     {
-        var found = new List<JsonObject>();
-        if (json["idToken"] is { } token)
-        {
-            if (!idTokens.TryGetValue(token.ToString(), out var uid)) return AuthError("INVALID_ID_TOKEN");
-            found.AddRange(Users(u => (string?)u["uid"] == uid));
-        }
-        foreach (var id in Strings(json["localId"]))
-            found.AddRange(Users(u => (string?)u["uid"] == id));
-        foreach (var mail in Strings(json["email"]))
-            found.AddRange(Users(u => string.Equals((string?)u["email"], mail, StringComparison.OrdinalIgnoreCase)));
-
+        var found = Strings(json["localId"]).SelectMany(id => Users(u => (string?)u["uid"] == id))
+            .Select(u => (JsonNode)new JsonObject { ["localId"] = (string?)u["uid"], ["email"] = (string?)u["email"] }).ToArray();
         var reply = new JsonObject { ["kind"] = "identitytoolkit#GetAccountInfoResponse" };
-        if (found.Count > 0) // Firebase leaves "users" out when nothing matched; the Admin SDK then reports USER_NOT_FOUND
-            reply["users"] = new JsonArray(found.Distinct().Select(UserView).ToArray());
+        if (found.Length > 0) // Firebase leaves "users" out when nothing matched
+            reply["users"] = new JsonArray(found);
         return Json(200, reply);
-    }
-
-    static JsonNode UserView(JsonObject u)
-    {
-        var view = new JsonObject
-        {
-            ["localId"] = (string?)u["uid"],
-            ["email"] = (string?)u["email"],
-            ["emailVerified"] = (bool?)u["emailVerified"] ?? false,
-            ["providerUserInfo"] = new JsonArray(new JsonObject
-            {
-                ["providerId"] = "password", ["email"] = (string?)u["email"],
-                ["federatedId"] = (string?)u["email"], ["rawId"] = (string?)u["email"],
-            }),
-            ["disabled"] = false,
-        };
-        if (u["displayName"] is { } name) view["displayName"] = name.DeepClone();
-        return view;
     }
 
     IEnumerable<JsonObject> Users(Func<JsonObject, bool> match) =>
@@ -98,19 +67,4 @@ public sealed partial class Server
             ["errors"] = new JsonArray(new JsonObject { ["message"] = message, ["domain"] = "global", ["reason"] = "invalid" }),
         },
     });
-
-    /// <summary>An unsigned JWT ("alg": "none") as the Auth emulator issues; the server also keeps it mapped to the uid.</summary>
-    static string IdToken(string uid, string email)
-    {
-        long now = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
-        static string B64(JsonObject o) => Convert.ToBase64String(Encoding.UTF8.GetBytes(o.ToJsonString()))
-            .Replace('+', '-').Replace('/', '_').TrimEnd('=');
-        var header = new JsonObject { ["alg"] = "none", ["typ"] = "JWT" };
-        var payload = new JsonObject
-        {
-            ["user_id"] = uid, ["sub"] = uid, ["email"] = email, ["iat"] = now, ["auth_time"] = now, ["exp"] = now + 3600,
-            ["firebase"] = new JsonObject { ["sign_in_provider"] = "password" }, ["nonce"] = NewToken(),
-        };
-        return B64(header) + "." + B64(payload) + ".";
-    }
 }
