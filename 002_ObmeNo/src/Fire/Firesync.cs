@@ -87,13 +87,21 @@ public class Firesync
         {
             request.Headers.Authorization = new("Bearer", idToken);
         }
-        var response = await client.SendAsync(request);
-        if (!response.IsSuccessStatusCode)
+        try
         {
-            HelpReport.LogInfo($"Firestore {path}: {response.StatusCode}");
+            var response = await client.SendAsync(request);
+            if (!response.IsSuccessStatusCode)
+            {
+                HelpReport.LogInfo($"Firestore {path}: {response.StatusCode}");
+                return null;
+            }
+            return (JObject)JObject.Parse(await response.Content.ReadAsStringAsync())["fields"] ?? new JObject();
+        }
+        catch (HttpRequestException ex)
+        {
+            HelpReport.LogInfo($"Firestore {path}: {ex.Message}");
             return null;
         }
-        return (JObject)JObject.Parse(await response.Content.ReadAsStringAsync())["fields"] ?? new JObject();
     }
 
     private static string Field(JObject fields, string name) => (string)fields[name]?["stringValue"];
