@@ -32,9 +32,6 @@ namespace FirebaseAdmin.Auth
             this.app = app;
         }
 
-        public static FirebaseAuth DefaultInstance => GetAuth(FirebaseApp.DefaultInstance
-            ?? throw new InvalidOperationException("No default FirebaseApp."));
-
         public static FirebaseAuth GetAuth(FirebaseApp app) => new(app);
 
         public async Task<UserRecord> GetUserAsync(string uid)

@@ -70,7 +70,6 @@ namespace Microsoft.Toolkit.Uwp.Notifications
     public class ToastContentBuilder
     {
         private readonly List<string> lines = new();
-        private readonly List<string> arguments = new();
 
         public ToastContentBuilder AddText(string text)
         {
@@ -87,11 +86,7 @@ namespace Microsoft.Toolkit.Uwp.Notifications
 
         public ToastContentBuilder SetToastDuration(ToastDuration duration) => this;
 
-        public ToastContentBuilder AddArgument(string key, string value)
-        {
-            arguments.Add($"{key}={value}");
-            return this;
-        }
+        public ToastContentBuilder AddArgument(string key, string value) => this;
 
         public ToastContentBuilder AddButton(ToastButton button) => AddText($"[{button.Content}]");
 

@@ -25,13 +25,6 @@ public static class TestEnvironment
     private static LocalServer.Server Start()
     {
         string work = Directory.CreateTempSubdirectory("obmeno-tests").FullName;
-        string stubs = AppContext.BaseDirectory;
-        while (!File.Exists(Path.Combine(stubs, "stubs", "cmd.exe")))
-        {
-            stubs = Path.GetDirectoryName(stubs.TrimEnd('/'));
-        }
-        Environment.SetEnvironmentVariable("PATH", Path.Combine(stubs, "stubs") + ":" + Environment.GetEnvironmentVariable("PATH"));
-
         var local = new LocalServer.Server(Path.Combine(AppContext.BaseDirectory, "data.json"));
         local.Start();
         string host = "127.0.0.1:" + local.Port;

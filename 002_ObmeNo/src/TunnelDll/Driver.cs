@@ -23,18 +23,12 @@ namespace ObmeNo.TunnelDll.Driver
 
     public class Peer
     {
-        public byte[] PublicKey { get; init; }
-        public ushort PersistentKeepalive { get; init; }
-        /// <summary>null when the driver reports no endpoint.</summary>
-        public IPEndPoint Endpoint { get; init; }
         public ulong TxBytes { get; init; }
         public ulong RxBytes { get; init; }
-        /// <summary>UTC time of the last handshake, null when there was none.</summary>
-        public DateTime? LastHandshake { get; init; }
         public AllowedIP[] AllowedIPs { get; init; }
     }
 
-    /// <summary>The adapter's configuration. The private key is deliberately not kept.</summary>
+    /// <summary>The adapter's configuration: its peers.</summary>
     public class Interface
     {
         // sizes and field offsets of the structs in wireguard.h (x86 and x64 alike)
@@ -43,11 +37,8 @@ namespace ObmeNo.TunnelDll.Driver
                                                  // Endpoint 76 (SOCKADDR_INET, 28 bytes), TxBytes 104, RxBytes 112,
                                                  // LastHandshake 120, AllowedIPsCount 128
         internal const int AllowedIPSize = 24;   // Address 0 (16 bytes), AddressFamily 16, Cidr 18
-        private const int KeyLength = 32;
-        private const ushort AfInet = 2, AfInet6 = 23;   // Windows' AF_INET / AF_INET6
+        private const ushort AfInet6 = 23;   // Windows' AF_INET6
 
-        public ushort ListenPort { get; init; }
-        public byte[] PublicKey { get; init; }
         public Peer[] Peers { get; init; }
 
         /// <summary>Parses the buffer filled by WireGuardGetConfiguration.</summary>
@@ -84,27 +75,15 @@ namespace ObmeNo.TunnelDll.Driver
                     };
                 }
 
-                ulong handshake = BinaryPrimitives.ReadUInt64LittleEndian(peer.Slice(120));
                 peers[p] = new Peer
                 {
-                    PublicKey = peer.Slice(8, KeyLength).ToArray(),
-                    PersistentKeepalive = BinaryPrimitives.ReadUInt16LittleEndian(peer.Slice(72)),
-                    Endpoint = ReadEndpoint(peer.Slice(76, 28)),
                     TxBytes = BinaryPrimitives.ReadUInt64LittleEndian(peer.Slice(104)),
                     RxBytes = BinaryPrimitives.ReadUInt64LittleEndian(peer.Slice(112)),
-                    LastHandshake = handshake == 0 || handshake > (ulong)DateTime.MaxValue.ToFileTimeUtc()
-                        ? null
-                        : DateTime.FromFileTimeUtc((long)handshake),
                     AllowedIPs = allowedIPs,
                 };
             }
 
-            return new Interface
-            {
-                ListenPort = BinaryPrimitives.ReadUInt16LittleEndian(iface.Slice(4)),
-                PublicKey = iface.Slice(38, KeyLength).ToArray(),
-                Peers = peers,
-            };
+            return new Interface { Peers = peers };
         }
 
         private static ReadOnlySpan<byte> Take(ReadOnlySpan<byte> data, ref int offset, int size)
@@ -114,20 +93,6 @@ namespace ObmeNo.TunnelDll.Driver
             ReadOnlySpan<byte> part = data.Slice(offset, size);
             offset += size;
             return part;
-        }
-
-        // SOCKADDR_INET: family at 0, port (network order) at 2, then sin_addr at 4 or sin6_addr at 8
-        private static IPEndPoint ReadEndpoint(ReadOnlySpan<byte> sockaddr)
-        {
-            ushort family = BinaryPrimitives.ReadUInt16LittleEndian(sockaddr);
-            int port = BinaryPrimitives.ReadUInt16BigEndian(sockaddr.Slice(2));
-            return family switch
-            {
-                AfInet => new IPEndPoint(new IPAddress(sockaddr.Slice(4, 4)), port),
-                AfInet6 => new IPEndPoint(new IPAddress(sockaddr.Slice(8, 16),
-                    BinaryPrimitives.ReadUInt32LittleEndian(sockaddr.Slice(24))), port),
-                _ => null,
-            };
         }
     }
 
