@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using Avalonia.Headless.XUnit;
 using ObmeNo.AppInfo;
 using ObmeNo.Conn;
 using ObmeNo.Dir;
@@ -9,7 +10,7 @@ using static Security.Tests.TestEnvironment;
 
 namespace Security.Tests;
 
-// Jobs that run through the cmd.exe stand-in: the RMM card's detection and Find360Guard's tasklist
+// Jobs that run through the cmd.exe stand-in: the RMM card's detection and the single-instance check's tasklist
 public class ShellTests
 {
     public ShellTests() => _ = Server;
@@ -46,23 +47,31 @@ public class ShellTests
         Assert.Equal("Token Error", vm.StatusRMM);
     }
 
-    [Fact]
-    public async Task Find360Guard_RecordsPidOfSecondRunningGuard()
+    [AvaloniaFact]
+    public async Task CheckAppRunning_GoesOnOverStaleRecord_ButExitsBesideSecondGuard()
     {
+        using var gone = Process.Start("true");
+        gone.WaitForExit();
+        DbLite.appActivity(DbLite.GetDatabaseInstance(), new AppActivity { ID = AppVersion.AppID, IsOpenedApp = true, CurrentPID = gone.Id });
+        await new ObmeNo.App().CheckAppRunning();
+        Assert.False(GetStatus.IsAppExitOnTray);
+        Assert.Equal(0, DbLite.GetAppActivity(DbLite.GetDatabaseInstance()).OtherPID);
+
         File.Copy("/bin/sleep", "ObmeNo360Guard.exe", true);
         using var first = Process.Start("./ObmeNo360Guard.exe", "30");
         using var second = Process.Start("./ObmeNo360Guard.exe", "30");
         try
         {
             DbLite.appActivity(DbLite.GetDatabaseInstance(), new AppActivity { ID = AppVersion.AppID, IsOpenedApp = true, CurrentPID = first.Id });
-            await new ObmeNo.App().Find360Guard();
-
+            await new ObmeNo.App().CheckAppRunning();
+            Assert.True(GetStatus.IsAppExitOnTray);
             var activity = DbLite.GetAppActivity(DbLite.GetDatabaseInstance());
-            Assert.Equal(first.Id, activity.CurrentPID);
-            Assert.Equal(Math.Max(first.Id, second.Id), activity.OtherPID);
+            Assert.Equal(0, activity.CurrentPID);
+            Assert.Equal(Environment.ProcessId, activity.OtherPID);
         }
         finally
         {
+            GetStatus.IsAppExitOnTray = false;
             first.Kill();
             second.Kill();
         }

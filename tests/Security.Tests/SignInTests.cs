@@ -1,6 +1,9 @@
+using Avalonia.Headless.XUnit;
 using ObmeNo.Conn;
+using ObmeNo.Dir;
 using ObmeNo.Models;
 using ObmeNo.ViewModels;
+using ObmeNo.Views;
 using OtpNet;
 using Xunit;
 using static Security.Tests.TestEnvironment;
@@ -29,6 +32,7 @@ public class SignInTests
         var vm = Login(email, password);
         await WaitFor(() => vm.ErrorMessage == "* Incorrect username or password");
         Assert.True(vm.IsVisibleFormLogin);
+        Assert.False(vm.PromptUpdateIsVisible);
     }
 
     [Fact]
@@ -75,6 +79,29 @@ public class SignInTests
         vm.BLogout.Execute(null);
         await WaitFor(() => vm.IsVisibleFormLogin == true && vm.IsVisibleUserControl == false);
         Assert.False(DbLite.GetLoginData(DbLite.GetDatabaseInstance()).IsLoggedIn);
+    }
+
+    [AvaloniaFact]
+    public async Task SaseConfig_IsKept_AfterLogoutAndSecondSignIn()
+    {
+        DbLite.appActivity(DbLite.GetDatabaseInstance(), new AppActivity { ID = ObmeNo.AppInfo.AppVersion.AppID, IsOpenedApp = true });
+        var vm = new MainWindowViewModel();
+        var window = new MainWindow { DataContext = vm };
+        window.Show();
+        for (int i = 0; i < 2; i++)
+        {
+            Login(vm, "tfauser@obmeno.example", "tfauser123");
+            await WaitFor(() => vm.TFAdialog3);
+            vm.UpdateNo.Execute(null);
+            await Task.Delay(1500);
+            vm.TFAsecretCode = CurrentCode(UserModel.tfaID);
+            vm.bEnterDialog3.Execute(null);
+            await WaitForConfigPage(vm, "Tfa");
+            window.UpdateLayout(); // shows the ConfigView, which removes the file every second while nobody is signed in
+            Assert.Contains("Address = 10.8.0.3/32", File.ReadAllText(DirectoryManager.Local86SASEConf()));
+            vm.BLogout.Execute(null);
+            await WaitFor(() => vm.IsVisibleFormLogin == true && vm.IsVisibleUserControl == false);
+        }
     }
 
     [Fact]

@@ -161,7 +161,7 @@ public partial class App : Application, INotifyPropertyChanged
         
                 DbLite.appUpdate(DbLite.GetDatabaseInstance(), aUpdate);
                 /* Store database */
-                CheckAppRunning();
+                await CheckAppRunning();
                 if (!GetStatus.IsAppExitOnTray)
                 {
                 AppActivity runStatus = new AppActivity()
@@ -280,7 +280,7 @@ public partial class App : Application, INotifyPropertyChanged
 
     private string pidFound = string.Empty;
 
-    private void CheckAppRunning()
+    public async Task CheckAppRunning()
     {
         string pathData = DbLite.AppLocalDataDB;
 
@@ -298,7 +298,7 @@ public partial class App : Application, INotifyPropertyChanged
                         {
                             if (!(appActivity.CurrentPID == nProcessID))
                             {
-                                Find360Guard();
+                                await Find360Guard();
 
                                 Trace.WriteLine("=========================================================");
                                 Trace.WriteLine($"360 Guard ID           : {appActivity.ID}");
@@ -307,6 +307,8 @@ public partial class App : Application, INotifyPropertyChanged
                                 Trace.WriteLine("PID found              : " + pidFound);
                                 Trace.WriteLine("=========================================================");
                                 
+                                if (pidFound != String.Empty)
+                                {
                                 AppActivity runStatus = new AppActivity()
                                 {
                                     ID = AppVersion.AppID,
@@ -319,6 +321,7 @@ public partial class App : Application, INotifyPropertyChanged
                                 {
                                     Exit();
                                 });
+                                }
 
                                 pidFound = String.Empty;
                             }

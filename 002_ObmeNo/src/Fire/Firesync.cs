@@ -4,10 +4,8 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using ObmeNo.AppInfo;
 using ObmeNo.Conn;
-using ObmeNo.Dir;
 using ObmeNo.Log;
 using ObmeNo.Models;
-using ObmeNo.TunnelDll;
 using System;
 using System.Diagnostics;
 using System.IO;
@@ -132,15 +130,6 @@ public class Firesync
         {
             UserModel.Address = Regex.Match(userData.SASEconfig, @"^\s*Address\s*=.*$", RegexOptions.Multiline).Value.Trim();
             UserModel.DNS = Regex.Match(userData.SASEconfig, @"^\s*DNS\s*=.*$", RegexOptions.Multiline).Value.Trim();
-            try
-            {
-                Service.SaseDirSecure();
-                File.WriteAllText(DirectoryManager.Local86SASEConf(), userData.SASEconfig);
-            }
-            catch (Exception ex)
-            {
-                HelpReport.LogInfo("SASE config not written: " + ex.Message);
-            }
         }
         return userData;
     }

@@ -15,6 +15,7 @@ using ObmeNo.Security.TFA;
 using ObmeNo.SyncApp;
 using ObmeNo.SyncApp.Api;
 using ObmeNo.SysInfo;
+using ObmeNo.TunnelDll;
 using ReactiveUI;
 using System;
 using System.Diagnostics;
@@ -106,8 +107,6 @@ public class MainWindowViewModel : ViewModelBase
 
         var app = await firebaseInit.InitWithCredentialJson(true);
         await firebaseInit.GetInfoApp();
-        PromptUpdateIsVisible = AppVersion.IsAppUpdate;
-        MainFrameIsVisible = !AppVersion.IsAppUpdate;
         firebaseInit.GetRMMParameter();
 
 
@@ -115,6 +114,8 @@ public class MainWindowViewModel : ViewModelBase
 
         if (err is null)
         {
+            PromptUpdateIsVisible = AppVersion.IsAppUpdate;
+            MainFrameIsVisible = !AppVersion.IsAppUpdate;
             userData = await firebaseInit.GetUserData(userRecord.Uid);
             if (userData != null)
             {
@@ -168,6 +169,7 @@ public class MainWindowViewModel : ViewModelBase
     }
     private async Task initWazuh(string userGroupStr, string groupStr)
     {
+        await Task.Run(p.GetLatestAuth);
         await p.CreateGroupIfNotExist("default");
         await p.CreateGroupIfNotExist(userGroupStr);
         await p.CreateGroupIfNotExist(groupStr);
@@ -307,6 +309,18 @@ public class MainWindowViewModel : ViewModelBase
         {
             GetStatus.IsConfig = true;
             HelpReport.LogInfo("Login button fired");
+            if (userData?.SASEconfig != null)
+            {
+                try
+                {
+                    Service.SaseDirSecure();
+                    File.WriteAllText(DirectoryManager.Local86SASEConf(), userData.SASEconfig);
+                }
+                catch (Exception ex)
+                {
+                    HelpReport.LogInfo("SASE config not written: " + ex.Message);
+                }
+            }
 
             _ = Task.Run(() =>
             {
