@@ -3,22 +3,20 @@
 # Run it from the folder where ObmeNo will be started. DirectoryManager's Windows paths
 # (ProgramFilesX86 + "\ObmeNo 360 Guard\...") are relative names with literal backslashes
 # here, so each installed folder is ONE folder in the working directory:
-#   \ObmeNo 360 Guard\360Guard\          ObmeNo's build output + launcher ObmeNo360Guard.exe
+#   \ObmeNo 360 Guard\360Guard\          ObmeNo's build output + launcher ObmeNo360Guard.exe, and the
+#                                        RMM installer (stubs/RMM/obmeno-rmm-agent-v2.6.2-windows-amd64.exe)
 #   \ObmeNo 360 Guard\360Guard\Updater\  QuareBex's build output + launcher TaltedexUpdate.exe
-#   \ObmeNo 360 Guard\RMM\               (with --rmm) empty obmenormmagent.exe and unins000.exe,
-#                                        as the RMM installer leaves the folder
 #   \ObmeNo 360 Guard\XDR\               (with --xdr) empty agent-auth.exe and manage_agents.exe, and the
 #                                        agent's ossec.conf (the name "\ObmeNo 360 Guard\XDR\ossec.conf")
-# Usage: stubs/install-layout.sh [--rmm] [--xdr]   (build both projects first)
+# Usage: stubs/install-layout.sh [--xdr]   (build both projects first)
 set -euo pipefail
 
 root="$(cd "$(dirname "${BASH_SOURCE[0]}")/.." && pwd)"
-rmm=0 xdr=0
+xdr=0
 for a in "$@"; do
   case "$a" in
-    --rmm) rmm=1 ;;
     --xdr) xdr=1 ;;
-    *) echo "usage: $0 [--rmm] [--xdr]" >&2; exit 1 ;;
+    *) echo "usage: $0 [--xdr]" >&2; exit 1 ;;
   esac
 done
 
@@ -41,13 +39,7 @@ install_build() {
 install_build 002_ObmeNo/src/bin/Debug/net10.0 '\ObmeNo 360 Guard\360Guard\' ObmeNo ObmeNo360Guard.exe
 install_build 001_QuareBex/src/bin/Debug/net10.0 '\ObmeNo 360 Guard\360Guard\Updater\' QuareBex TaltedexUpdate.exe
 
-if ((rmm)); then
-  rmmdir='\ObmeNo 360 Guard\RMM\'
-  mkdir -p -- "$rmmdir"
-  : > "$rmmdir/obmenormmagent.exe"
-  : > "$rmmdir/unins000.exe"
-  echo "installed RMM layout -> $PWD/$rmmdir"
-fi
+ln -sf -- "$root/stubs/RMM/obmeno-rmm-agent-v2.6.2-windows-amd64.exe" '\ObmeNo 360 Guard\360Guard\'
 
 if ((xdr)); then
   xdrdir='\ObmeNo 360 Guard\XDR\'

@@ -1,7 +1,8 @@
 // Stand-in for the Windows service control manager behind System.ServiceProcess.ServiceController,
-// compiled into ObmeNo on non-Windows builds only. Each service's status is kept in memory while the
-// program runs; nothing is started or stopped on this machine.
-using System.Collections.Concurrent;
+// compiled into ObmeNo on non-Windows builds only. Each service's status is kept in the file
+// services/<name> of the working folder (the drive root of DirectoryManager's Windows paths here), where
+// other stand-ins read it, e.g. "meshagent.exe state"; nothing is started or stopped on this machine.
+using System.IO;
 
 namespace System.ServiceProcess
 {
@@ -15,8 +16,6 @@ namespace System.ServiceProcess
 
     public class ServiceController
     {
-        private static readonly ConcurrentDictionary<string, ServiceControllerStatus> statuses = new(StringComparer.OrdinalIgnoreCase);
-
         public ServiceController(string name)
         {
             ServiceName = name;
@@ -24,7 +23,11 @@ namespace System.ServiceProcess
 
         public string ServiceName { get; }
 
-        public ServiceControllerStatus Status => statuses.GetOrAdd(ServiceName, ServiceControllerStatus.Stopped);
+        private string StatusFile => Path.Combine("services", ServiceName.ToLowerInvariant());
+
+        public ServiceControllerStatus Status =>
+            File.Exists(StatusFile) && Enum.TryParse(File.ReadAllText(StatusFile).Trim(), out ServiceControllerStatus status)
+                ? status : ServiceControllerStatus.Stopped;
 
         public void Start() => SetStatus(ServiceControllerStatus.Running);
 
@@ -40,7 +43,8 @@ namespace System.ServiceProcess
 
         private void SetStatus(ServiceControllerStatus status)
         {
-            statuses[ServiceName] = status;
+            Directory.CreateDirectory("services");
+            File.WriteAllText(StatusFile, status + Environment.NewLine);
             Console.WriteLine($"[service manager stand-in] {ServiceName}: {status}");
         }
     }

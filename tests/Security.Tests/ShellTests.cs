@@ -16,20 +16,30 @@ public class ShellTests
     public ShellTests() => _ = Server;
 
     [Fact]
-    public async Task RmmCard_ReadsInstallStateFromFolderListing()
+    public async Task RmmCard_InstallsAndActivates_ThenRunsAndStopsMeshAgent()
     {
-        string rmm = DirectoryManager.Local86AppPath() + "RMM\\";
-        if (Directory.Exists(rmm)) Directory.Delete(rmm, true);
+        // the RMM installer ships in the 360Guard folder; its stand-in sits beside cmd.exe's on PATH
+        string stubs = Environment.GetEnvironmentVariable("PATH").Split(':').First(d => File.Exists(Path.Combine(d, "cmd.exe")));
+        string installer = "obmeno-rmm-agent-v2.6.2-windows-amd64.exe";
+        string shipped = Path.Combine(Directory.CreateDirectory(DirectoryManager.Main360Guardx86()).FullName, installer);
+        File.Delete(shipped);
+        File.CreateSymbolicLink(shipped, Path.Combine(stubs, "RMM", installer));
         var vm = new ConfigViewModel();
         await WaitFor(() => vm.StatusRMM == "Not Installed");
 
-        Directory.CreateDirectory(rmm);
-        File.WriteAllText(Path.Combine(rmm, "obmenormmagent.exe"), "");
-        File.WriteAllText(Path.Combine(rmm, "unins000.exe"), "");
-        vm = new ConfigViewModel();
-        await WaitFor(() => vm.StatusRMM == "Not Active");
-        Assert.True(vm.IsRMMactivationIcon);
-        Directory.Delete(rmm, true);
+        vm.bRMM.Execute(null);
+        await WaitFor(() => vm.StatusRMM == "Not Active" && vm.PopupNHitTestVisible, 30);
+
+        vm.RMM_Token = new string('t', 64);
+        vm.popupButton();
+        await WaitFor(() => vm.StatusRMM == "Stopped" && vm.IsRMMEnable, 150);
+        var rmm = new ObmeNo.SyncApp.AppRMM();
+        Assert.False(await rmm.IsRMMagentrunning());
+
+        vm.bRMM.Execute(null);
+        await WaitFor(() => vm.StatusRMM == "Running" && vm.IsRMMEnable);
+        var next = new ConfigViewModel(); // as at the next start, through "meshagent.exe state"
+        await WaitFor(() => next.StatusRMM == "Running");
     }
 
     [Fact]
