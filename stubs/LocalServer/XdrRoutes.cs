@@ -2,6 +2,7 @@
 // 002_ObmeNo/src/SyncApp/Api/XDRapi.cs sends and parses: POST /security/user/authenticate, GET /agents?search=,
 // GET /groups?search=, POST /groups, PUT /agents/group, GET /agents/{id}/key.
 // Credential, agents and groups come from "xdr" in the data file; new groups and group assignments are kept in memory.
+// A token expires as the manager's do by default (auth_token_exp_timeout, 900 seconds).
 using System.Net;
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
@@ -10,7 +11,7 @@ namespace LocalServer;
 
 public sealed partial class Server
 {
-    readonly HashSet<string> xdrTokens = new();
+    readonly Dictionary<string, DateTime> xdrTokens = new();
 
     Reply Xdr(HttpListenerRequest req, string path, string body)
     {
@@ -24,12 +25,13 @@ public sealed partial class Server
         {
             if (auth != "Basic " + (string?)XdrData["credential"]) return Unauthorized("Invalid credentials");
             string token = NewToken();
-            xdrTokens.Add(token);
+            xdrTokens[token] = DateTime.UtcNow.AddSeconds(900);
             return req.QueryString["raw"] == "true" ? Text(200, token)
                 : Json(200, new JsonObject { ["data"] = new JsonObject { ["token"] = token }, ["error"] = 0 });
         }
         if (!auth.StartsWith("Bearer ")) return Unauthorized("No authorization token provided");
-        if (!xdrTokens.Contains(auth["Bearer ".Length..].Trim())) return Unauthorized("Invalid token");
+        if (!xdrTokens.TryGetValue(auth["Bearer ".Length..].Trim(), out DateTime expiry) || expiry < DateTime.UtcNow)
+            return Unauthorized("Invalid token");
 
         string search = req.QueryString["search"] ?? "";
         var groups = (JsonArray)(XdrData["groups"] ??= new JsonArray());

@@ -10,13 +10,13 @@ using static Security.Tests.TestEnvironment;
 
 namespace Security.Tests;
 
-// Jobs that run through the cmd.exe stand-in: the RMM card's detection and the single-instance check's tasklist
+// Jobs that run through the cmd.exe stand-in: the RMM card with its installer and agent, and the single-instance check's tasklist
 public class ShellTests
 {
     public ShellTests() => _ = Server;
 
     [Fact]
-    public async Task RmmCard_InstallsAndActivates_ThenRunsAndStopsMeshAgent()
+    public async Task RmmCard_InstallsAndActivates_ThenRunsMeshAgent()
     {
         // the RMM installer ships in the 360Guard folder; its stand-in sits beside cmd.exe's on PATH
         string stubs = Environment.GetEnvironmentVariable("PATH").Split(':').First(d => File.Exists(Path.Combine(d, "cmd.exe")));
