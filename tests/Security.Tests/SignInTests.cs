@@ -93,7 +93,7 @@ public class SignInTests
             Login(vm, "tfauser@obmeno.example", "tfauser123");
             await WaitFor(() => vm.TFAdialog3);
             vm.UpdateNo.Execute(null);
-            await Task.Delay(1500);
+            await Task.Delay(1500); // the user types the code; meanwhile the view's timer ticks each second
             vm.TFAsecretCode = CurrentCode(UserModel.tfaID);
             vm.bEnterDialog3.Execute(null);
             await WaitForConfigPage(vm, "Tfa");
@@ -102,6 +102,7 @@ public class SignInTests
             vm.BLogout.Execute(null);
             await WaitFor(() => vm.IsVisibleFormLogin == true && vm.IsVisibleUserControl == false);
         }
+        window.Close();
     }
 
     [Fact]
