@@ -1,6 +1,7 @@
 // Stand-in for the Windows notification center behind Microsoft.Toolkit.Uwp.Notifications and
 // Windows.UI.Notifications, compiled into ObmeNo on non-Windows builds only (the package's net5.0
-// build has no Show() there). Show writes the toast's texts to the console; nothing activates a toast.
+// build has no Show() there). Show writes the toast's texts to the console, each button with the arguments
+// its click would hand to OnActivated (its own, then the toast's for keys it lacks); nothing activates a toast.
 using System.Collections.Generic;
 using Windows.UI.Notifications;
 
@@ -32,9 +33,17 @@ namespace Microsoft.Toolkit.Uwp.Notifications
     {
         public string Content { get; private set; }
 
+        internal Dictionary<string, string> Arguments { get; } = new();
+
         public ToastButton SetContent(string content)
         {
             Content = content;
+            return this;
+        }
+
+        public ToastButton AddArgument(string key, string value)
+        {
+            Arguments[key] = value;
             return this;
         }
     }
@@ -70,6 +79,8 @@ namespace Microsoft.Toolkit.Uwp.Notifications
     public class ToastContentBuilder
     {
         private readonly List<string> lines = new();
+        private readonly List<ToastButton> buttons = new();
+        private readonly Dictionary<string, string> arguments = new();
 
         public ToastContentBuilder AddText(string text)
         {
@@ -86,9 +97,17 @@ namespace Microsoft.Toolkit.Uwp.Notifications
 
         public ToastContentBuilder SetToastDuration(ToastDuration duration) => this;
 
-        public ToastContentBuilder AddArgument(string key, string value) => this;
+        public ToastContentBuilder AddArgument(string key, string value)
+        {
+            arguments[key] = value;
+            return this;
+        }
 
-        public ToastContentBuilder AddButton(ToastButton button) => AddText($"[{button.Content}]");
+        public ToastContentBuilder AddButton(ToastButton button)
+        {
+            buttons.Add(button);
+            return this;
+        }
 
         public void Show() => Show(null);
 
@@ -96,7 +115,15 @@ namespace Microsoft.Toolkit.Uwp.Notifications
         {
             var toast = new ToastNotification();
             customize?.Invoke(toast);
-            Console.WriteLine("[notification stand-in] " + string.Join(" | ", lines));
+            var shown = new List<string>(lines);
+            foreach (var button in buttons)
+            {
+                var clicked = new Dictionary<string, string>(button.Arguments);
+                foreach (var pair in arguments)
+                    clicked.TryAdd(pair.Key, pair.Value);
+                shown.Add($"[{button.Content}: {string.Join(";", clicked.Select(a => a.Key + "=" + a.Value))}]");
+            }
+            Console.WriteLine("[notification stand-in] " + string.Join(" | ", shown));
         }
     }
 }

@@ -14,6 +14,11 @@ namespace System.ServiceProcess
         Running = 4,
     }
 
+    public class TimeoutException : SystemException
+    {
+        public TimeoutException(string message) : base(message) { }
+    }
+
     public class ServiceController
     {
         public ServiceController(string name)
@@ -33,10 +38,13 @@ namespace System.ServiceProcess
 
         public void Stop() => SetStatus(ServiceControllerStatus.Stopped);
 
-        public void WaitForStatus(ServiceControllerStatus desiredStatus)
+        public void WaitForStatus(ServiceControllerStatus desiredStatus, TimeSpan timeout)
         {
+            DateTime end = DateTime.UtcNow + timeout;
             while (Status != desiredStatus)
             {
+                if (DateTime.UtcNow >= end)
+                    throw new TimeoutException($"{ServiceName} did not reach {desiredStatus} within {timeout.TotalSeconds} s");
                 Thread.Sleep(250);
             }
         }

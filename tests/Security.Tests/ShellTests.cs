@@ -43,6 +43,28 @@ public class ShellTests
     }
 
     [Fact]
+    public async Task RmmActivation_Ends_WhenAgentWritesMuchToItsErrorStream()
+    {
+        string agent = DirectoryManager.Local86AppPath() + "RMM\\obmenormmagent.exe";
+        string kept = agent + ".kept";
+        if (File.Exists(agent)) File.Move(agent, kept, true);
+        try
+        {
+            // an agent that logs 200 kB to stderr (more than a pipe holds) before it ends
+            File.WriteAllText(agent, "#!/bin/sh\nhead -c 200000 /dev/zero | tr '\\0' . >&2\necho Installation was successful\n");
+            File.SetUnixFileMode(agent, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+            var activation = Task.Run(() => new ObmeNo.SyncApp.AppRMM().Win_x86_RMMinstalling_activation(new string('t', 64)));
+            Assert.Same(activation, await Task.WhenAny(activation, Task.Delay(TimeSpan.FromSeconds(20))));
+            Assert.Equal("Success", await activation);
+        }
+        finally
+        {
+            File.Delete(agent);
+            if (File.Exists(kept)) File.Move(kept, agent);
+        }
+    }
+
+    [Fact]
     public void RmmToken_EmptyOrShort_IsRefused()
     {
         var vm = new ConfigViewModel();

@@ -36,6 +36,16 @@ public class SignInTests
     }
 
     [Fact]
+    public async Task SignIn_WithoutUserRecord_ReturnsToFormWithMessage()
+    {
+        var vm = Login("nodata@obmeno.example", "nodata123");
+        await WaitFor(() => vm.ErrorMessage == "* User data not found");
+        vm.UpdateNo.Execute(null);
+        Assert.True(vm.IsVisibleFormLogin);
+        Assert.False(vm.IsLoading);
+    }
+
+    [Fact]
     public async Task NewUser_SetsUpTwoFactor_ThenEntersWithCode()
     {
         var vm = Login("newuser@obmeno.example", "newuser123");

@@ -44,6 +44,35 @@ public class WindowTests
     }
 
     [AvaloniaFact]
+    public async Task TrayExit_ShowsExitPromptOnce_AndNoHidesIt()
+    {
+        DbLite.appActivity(DbLite.GetDatabaseInstance(), new ObmeNo.Models.AppActivity { ID = ObmeNo.AppInfo.AppVersion.AppID, IsOpenedApp = true });
+        var vm = new MainWindowViewModel();
+        var window = new MainWindow { DataContext = vm };
+        window.Show();
+        string log = ObmeNo.Dir.DirectoryManager.LocalAppData() + "ObmeNo360Guard.log";
+        int Prompts() => File.ReadAllText(log).Split("User clicked button on tray exit").Length - 1;
+        int before = Prompts();
+        try
+        {
+            new ObmeNo.App().Exit(); // the tray's Exit
+            await Task.Delay(3500);
+            var question = window.GetVisualDescendants().OfType<TextBlock>().First(t => t.Text == "Do you want to exit ObmeNo 360 Guard?");
+            Assert.True(question.IsEffectivelyVisible);
+            Assert.Equal(before + 1, Prompts());
+
+            vm.ExitNo.Execute(null);
+            Assert.False(question.IsEffectivelyVisible);
+            Assert.False(GetStatus.IsAppExitOnTray);
+        }
+        finally
+        {
+            GetStatus.IsAppExitOnTray = false;
+            window.Close();
+        }
+    }
+
+    [AvaloniaFact]
     public async Task ConfigView_OpensWithItsThreads_AndSecurityButtonTogglesPanel()
     {
         var view = new ConfigView { DataContext = new ConfigViewModel() };

@@ -23,6 +23,7 @@ public class XdrTests
         await WaitFor(() => config.StatusRMM != null && other.StatusRMM != null);
         await config.XDRLoad();
         Assert.Equal("Running", config.StatusXDR);
+        Assert.False(await new XDRapi().IsAgentExist(Environment.MachineName[..^1])); // a machine named as the start of this one's
 
         E2ETest.DebugTest = false;
         try
@@ -84,5 +85,16 @@ public class XdrTests
         await WaitFor(() => config.StatusXDR == "Pending");
         await WaitFor(() => config.StatusXDR == "Stopped", 20);
         Assert.Equal(ServiceControllerStatus.Stopped, new ServiceController("XDRSvc").Status);
+
+        // at start the page restarts the agent's service; a stopped one is given up after the service manager's 30 s
+        E2ETest.DebugTest = false;
+        try
+        {
+            Assert.True(Task.Run(new ObmeNo.SyncApp.AppXDR().RestartNetService).Wait(TimeSpan.FromSeconds(45)));
+        }
+        finally
+        {
+            E2ETest.DebugTest = true;
+        }
     }
 }

@@ -329,9 +329,9 @@ public partial class App : Application, INotifyPropertyChanged
                     }
                 }
             }
-            catch
+            catch (Exception ex)
             {
-                HelpReport.LogInfo("AppActivity data not found");
+                HelpReport.LogInfo("AppActivity check failed: " + ex.Message);
             }
         }
     }
@@ -355,7 +355,8 @@ public partial class App : Application, INotifyPropertyChanged
                 RedirectStandardError = true,
             };
                 
-            Process process = Process.Start(processStartInfo);
+            using Process process = Process.Start(processStartInfo);
+            var errorOutput = process.StandardError.ReadToEndAsync();
 
             string output = process.StandardOutput.ReadToEnd();
                     
@@ -395,7 +396,7 @@ public partial class App : Application, INotifyPropertyChanged
                 idFound += 1;
             }
 
-            output = process.StandardError.ReadToEnd();
+            output = await errorOutput;
             process.WaitForExit();
         });
     }
@@ -416,10 +417,11 @@ public partial class App : Application, INotifyPropertyChanged
                 Arguments = "/c " + command,
             };
 
-            Process process = Process.Start(processStartInfo);
+            using Process process = Process.Start(processStartInfo);
+            var errorOutput = process.StandardError.ReadToEndAsync();
 
             string output = process.StandardOutput.ReadToEnd();
-            output = process.StandardError.ReadToEnd();
+            output = errorOutput.Result;
             Debug.WriteLine(output);
             
             HelpReport.LogInfo($"Killed other 360 Guard: {PID}");

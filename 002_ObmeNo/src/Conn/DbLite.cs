@@ -218,7 +218,7 @@ public static class DbLite
                    "SELECT ID, IsAppUpdate, RemindUpdate, PosX, PosY, Url FROM AppUpdate WHERE ID = @ID", db))
         {
             cmd.Parameters.AddWithValue("@ID", AppVersion.AppID);
-            var reader = cmd.ExecuteReader();
+            using var reader = cmd.ExecuteReader();
             if (reader.Read())
             {
                 var appupdate = new AppUpdate
@@ -244,7 +244,7 @@ public static class DbLite
                    "SELECT ID, IsOpenedApp, CurrentPID, OtherPID FROM AppActivity WHERE ID = @ID", db))
         {
             cmd.Parameters.AddWithValue("@ID", AppVersion.AppID);
-            var reader = cmd.ExecuteReader();
+            using var reader = cmd.ExecuteReader();
             if (reader.Read())
             {
                 var activity = new AppActivity
@@ -268,7 +268,7 @@ public static class DbLite
                    "SELECT ID, Username, Password, IsRemember, Uid FROM RememberLoginData WHERE ID = @ID", db))
         {
             cmd.Parameters.AddWithValue("@ID", 1);
-            var reader = cmd.ExecuteReader();
+            using var reader = cmd.ExecuteReader();
             if (reader.Read())
             {
                 var rememberLogin = new RememberLogin
@@ -292,7 +292,7 @@ public static class DbLite
                new SqliteCommand("SELECT ID, IsLoggedIn, Uid FROM LoginData WHERE ID = @ID", db))
         {
             cmd.Parameters.AddWithValue("@ID", 1);
-            var reader = cmd.ExecuteReader();
+            using var reader = cmd.ExecuteReader();
             if (reader.Read())
             {
                 var loginData = new LoginData
@@ -315,7 +315,7 @@ public static class DbLite
                    db))
         {
             cmd.Parameters.AddWithValue("@ID", 1);
-            var reader = cmd.ExecuteReader();
+            using var reader = cmd.ExecuteReader();
             if (reader.Read())
             {
                 var firstLogin = new FirstLogin
@@ -337,7 +337,7 @@ public static class DbLite
                    db))
         {
             cmd.Parameters.AddWithValue("@ID", 1);
-            var reader = cmd.ExecuteReader();
+            using var reader = cmd.ExecuteReader();
             if (reader.Read())
             {
                 var lastCheckTime = Convert.ToString(reader["LastCheckTime"]);

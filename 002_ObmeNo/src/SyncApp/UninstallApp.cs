@@ -27,10 +27,12 @@ public class UninstallApp
                 RedirectStandardOutput = true,
                 RedirectStandardError = true
             };
-            Process process = Process.Start(startInfo);
+            using Process process = Process.Start(startInfo);
+            var errorOutput = process.StandardError.ReadToEndAsync();
             string toolOutput = process.StandardOutput.ReadToEnd();
-            toolOutput = process.StandardError.ReadToEnd();
+            toolOutput = errorOutput.Result;
             process.WaitForExit();
+            resultMeshAgent_STOP = process.ExitCode == 0;
         }));
         await Task.Delay(3000);
         return resultMeshAgent_STOP;
@@ -54,10 +56,12 @@ public class UninstallApp
                 RedirectStandardOutput = true,
                 RedirectStandardError = true
             };
-            Process process = Process.Start(startInfo);
+            using Process process = Process.Start(startInfo);
+            var errorOutput = process.StandardError.ReadToEndAsync();
             string toolOutput = process.StandardOutput.ReadToEnd();
-            toolOutput = process.StandardError.ReadToEnd();
+            toolOutput = errorOutput.Result;
             process.WaitForExit();
+            resultMeshAgent_Uninstall = process.ExitCode == 0;
         }));
         await Task.Delay(3000);
         return resultMeshAgent_Uninstall;
@@ -82,10 +86,12 @@ public class UninstallApp
                 RedirectStandardOutput = true,
                 RedirectStandardError = true
             };
-            Process process = Process.Start(startInfo);
+            using Process process = Process.Start(startInfo);
+            var errorOutput = process.StandardError.ReadToEndAsync();
             string toolOutput = process.StandardOutput.ReadToEnd();
-            toolOutput = process.StandardError.ReadToEnd();
+            toolOutput = errorOutput.Result;
             process.WaitForExit();
+            resultRMM_Uninstall = process.ExitCode == 0;
         }));
         await Task.Delay(3000);
         return resultRMM_Uninstall;
@@ -109,10 +115,12 @@ public class UninstallApp
                 RedirectStandardOutput = true,
                 RedirectStandardError = true
             };
-            Process process = Process.Start(startInfo);
+            using Process process = Process.Start(startInfo);
+            var errorOutput = process.StandardError.ReadToEndAsync();
             string toolOutput = process.StandardOutput.ReadToEnd();
-            toolOutput = process.StandardError.ReadToEnd();
+            toolOutput = errorOutput.Result;
             process.WaitForExit();
+            resultSASE_Uninstall = process.ExitCode == 0;
         }));
         await Task.Delay(3000);
         return resultSASE_Uninstall;

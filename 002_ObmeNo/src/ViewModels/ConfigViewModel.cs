@@ -67,6 +67,7 @@ public class ConfigViewModel : PageViewModelBase
     private static System.Timers.Timer runningApp;
     void startRun()
     {
+        runningApp?.Dispose(); // one timer: the newest page's
         runningApp = new System.Timers.Timer(2_000); //2000msec. 
         runningApp.Elapsed += AsyncAppRunning; // uses an event instead of a delegate
         runningApp.Start(); // start the timer
@@ -305,7 +306,6 @@ public class ConfigViewModel : PageViewModelBase
      
     public async Task IsProtected()
     {
-        IsLastStatusProtected = IsStatusProtected;
         if (ObmeNo.Conn.GetStatus.IsConfig)
         {
             
@@ -320,7 +320,7 @@ public class ConfigViewModel : PageViewModelBase
             Trace.WriteLine($"IsStatusProtected:{IsStatusProtected}");
             Trace.WriteLine($"IsLastStatusProtected:{IsLastStatusProtected}");
 
-            if (IsLastStatusProtected != String.Empty)
+            if (!String.IsNullOrEmpty(IsLastStatusProtected))
             {
                 if (IsStatusProtected != IsLastStatusProtected)
                 {
@@ -328,6 +328,7 @@ public class ConfigViewModel : PageViewModelBase
                 }
 
             }
+            IsLastStatusProtected = IsStatusProtected;
             
         }
     }
@@ -767,19 +768,20 @@ public class ConfigViewModel : PageViewModelBase
         Trace.WriteLine("Button SASE...");
         if (!GetStatus.IsSASEconnect)
         {
-            wgRename();
+            await wgRename();
             Service.SaseDirSecure();
 
             try
             {
                 await Task.Run(() => Service.Add(DirectoryManager.Local86SASEConf(),true));
-            }
-            catch(Exception)
-            {
-            }
 
-            Log.HelpReport.LogInfo("SASE service is connected");
-            GetStatus.IsSASEconnect = true;
+                Log.HelpReport.LogInfo("SASE service is connected");
+                GetStatus.IsSASEconnect = true;
+            }
+            catch(Exception e)
+            {
+                Log.HelpReport.LogInfo($"Error : {e.Message}");
+            }
 
         }
         else
@@ -805,7 +807,7 @@ public class ConfigViewModel : PageViewModelBase
     }
     async Task wgRename()
     {
-       Task.Run(() => {
+       await Task.Run(() => {
         try
         {
             string filePath = "GuardService";

@@ -1,6 +1,7 @@
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
+using Avalonia.Threading;
 using DynamicData;
 using FirebaseAdmin;
 using FirebaseAdmin.Auth;
@@ -158,6 +159,11 @@ public class MainWindowViewModel : ViewModelBase
                 
                 saveLoginData(UID);
                 SaveConfig(UsernameN, Password, UID);
+            }
+            else
+            {
+                LoadingVisible(true, false);
+                ErrorMessage = "* User data not found";
             }
         }
         else
@@ -600,12 +606,7 @@ public class MainWindowViewModel : ViewModelBase
         get => _TFAsecretCode;
         set
         {
-            this.RaiseAndSetIfChanged(ref _TFAsecretCode, value);
-            Match match = Regex.Match(_TFAsecretCode, @"\d+");
-            if (match != null)
-            {
-                _TFAsecretCode = match.ToString();
-            }
+            this.RaiseAndSetIfChanged(ref _TFAsecretCode, Regex.Replace(value, @"\D", string.Empty));
         }
     }
 
@@ -700,17 +701,21 @@ public class MainWindowViewModel : ViewModelBase
     static System.Timers.Timer exitTick = null;
     public void ExitAppFromTray()
     {
+        exitTick?.Dispose(); // one timer: the newest window's
         exitTick = new System.Timers.Timer(TimeSpan.FromSeconds(1));
         exitTick.Elapsed += exitEvent!;
         exitTick.Start();
     }
     public void exitEvent(object s, ElapsedEventArgs e)
     {
-        if (GetStatus.IsAppExitOnTray)
+        if (GetStatus.IsAppExitOnTray && !PromptExitIsVisible)
         {
-            TFAlogin(false, false, false);
-            HelpReport.LogInfo("User clicked button on tray exit");
-            IsExitPrompt(true);
+            Dispatcher.UIThread.Post(() =>
+            {
+                TFAlogin(false, false, false);
+                HelpReport.LogInfo("User clicked button on tray exit");
+                IsExitPrompt(true);
+            });
         }
     }
     public async void IsExitPrompt(bool exit)

@@ -31,13 +31,14 @@ namespace ObmeNo.SyncApp
                 pStartInfo.RedirectStandardError = true;
                 pStartInfo.WindowStyle = ProcessWindowStyle.Hidden;
                 pStartInfo.Arguments = "/c " + command;
-                var p = Process.Start(pStartInfo);
+                using var p = Process.Start(pStartInfo);
+                var errorOutput = p.StandardError.ReadToEndAsync();
                 var s = p.StandardOutput.ReadToEnd();
                 Debug.WriteLine(s);
-                s = p.StandardError.ReadToEnd();
+                s = await errorOutput;
                 Debug.WriteLine(s);
                 p.WaitForExit();
-                HYdownloaded = true;
+                HYdownloaded = p.ExitCode == 0;
             });
             return HYdownloaded;
         }
@@ -77,7 +78,8 @@ namespace ObmeNo.SyncApp
             pStartInfo.ArgumentList.Add(GetRMM.Token ?? string.Empty);
             pStartInfo.ArgumentList.Add("--rdp");
             pStartInfo.ArgumentList.Add(GetRMM.rdp ?? string.Empty);
-            var p = Process.Start(pStartInfo);
+            using var p = Process.Start(pStartInfo);
+            var errorOutput = p.StandardError.ReadToEndAsync();
             string s = p.StandardOutput.ReadToEnd();
             string ret = Convert.ToString(Regex.Match(s, "Installer token has expired"));
             if (!ret.Equals(string.Empty))
@@ -92,7 +94,7 @@ namespace ObmeNo.SyncApp
             }
 
             Debug.WriteLine(s);
-            s = p.StandardError.ReadToEnd();
+            s = await errorOutput;
             Debug.WriteLine(s);
             p.WaitForExit();
             GetRMM.RmmActivationRun = false;
@@ -119,7 +121,8 @@ namespace ObmeNo.SyncApp
                 pStartInfo.RedirectStandardError = true;
                 pStartInfo.WindowStyle = ProcessWindowStyle.Hidden;
                 pStartInfo.Arguments = "/c " + command;
-                var p = Process.Start(pStartInfo);
+                using var p = Process.Start(pStartInfo);
+                var errorOutput = p.StandardError.ReadToEndAsync();
                 string s = p.StandardOutput.ReadToEnd();
                 string RMM = Convert.ToString(Regex.Match(s, "obmenormmagent\\.exe"));
                 string RMM2 = Convert.ToString(Regex.Match(s, "unins000\\.exe"));
@@ -131,7 +134,7 @@ namespace ObmeNo.SyncApp
                         isTaltedexRMM = true;
                     }
                 }
-                s = p.StandardError.ReadToEnd();
+                s = errorOutput.Result;
                 Debug.WriteLine(s);
                 p.WaitForExit();
             });
@@ -164,7 +167,8 @@ namespace ObmeNo.SyncApp
                 pStartInfo.RedirectStandardError = true;
                 pStartInfo.WindowStyle = ProcessWindowStyle.Hidden;
                 pStartInfo.Arguments = "/c " + command;
-                var p = Process.Start(pStartInfo);
+                using var p = Process.Start(pStartInfo);
+                var errorOutput = p.StandardError.ReadToEndAsync();
                 string s = p.StandardOutput.ReadToEnd();
                 string RMM = Convert.ToString(Regex.Match(s, "RUNNING"));
                 if (!RMM.Equals(string.Empty))
@@ -172,7 +176,7 @@ namespace ObmeNo.SyncApp
                     Debug.WriteLine("meshagent running");
                     isTaltedexRMM = true;
                 }
-                s = p.StandardError.ReadToEnd();
+                s = errorOutput.Result;
                 Debug.WriteLine(s);
                 p.WaitForExit();
             });
@@ -194,14 +198,15 @@ namespace ObmeNo.SyncApp
                 pStartInfo.RedirectStandardError = true;
                 pStartInfo.WindowStyle = ProcessWindowStyle.Hidden;
                 pStartInfo.Arguments = "/c " + command;
-                var p = Process.Start(pStartInfo);
+                using var p = Process.Start(pStartInfo);
+                var errorOutput = p.StandardError.ReadToEndAsync();
                 string s = p.StandardOutput.ReadToEnd();
                 string meshagentExe = Convert.ToString(Regex.Match(s, "meshagent\\.exe"));
                 if (!meshagentExe.Equals(string.Empty))
                 {
                     isTaltedexRMM = true;
                 }
-                s = p.StandardError.ReadToEnd();
+                s = errorOutput.Result;
                 Debug.WriteLine(s);
                 p.WaitForExit();
             });

@@ -26,7 +26,8 @@ public class AppXDR
                 RedirectStandardOutput = true,
                 RedirectStandardError = true
             };
-            Process process = Process.Start(startInfo);
+            using Process process = Process.Start(startInfo);
+            var errorOutput = process.StandardError.ReadToEndAsync();
             string toolOutput = process.StandardOutput.ReadToEnd();
             string isContainAgentAuth = Convert.ToString(Regex.Match(toolOutput, "agent-auth\\.exe"));
             string isContainManageAgents = Convert.ToString(Regex.Match(toolOutput, "manage_agents\\.exe"));
@@ -34,7 +35,7 @@ public class AppXDR
             {
                 resultAppX = true;
             }
-            toolOutput = process.StandardError.ReadToEnd();
+            toolOutput = errorOutput.Result;
             process.WaitForExit();
         }));
         return resultAppX;
@@ -55,9 +56,10 @@ public class AppXDR
                 RedirectStandardOutput = true,
                 RedirectStandardError = true
             };
-            Process process = Process.Start(startInfo);
+            using Process process = Process.Start(startInfo);
+            var errorOutput = process.StandardError.ReadToEndAsync();
             string toolOutput = process.StandardOutput.ReadToEnd();
-            toolOutput = process.StandardError.ReadToEnd();
+            toolOutput = errorOutput.Result;
             process.WaitForExit();
         }));
     }
@@ -81,10 +83,10 @@ public class AppXDR
         try
         {
             ServiceController restartSvc1 = new ServiceController("XDRSvc");
-            restartSvc1.WaitForStatus(ServiceControllerStatus.Running);
+            restartSvc1.WaitForStatus(ServiceControllerStatus.Running, TimeSpan.FromSeconds(30));
             Thread.Sleep(3000);
             restartSvc1.Stop();
-            restartSvc1.WaitForStatus(ServiceControllerStatus.Stopped);
+            restartSvc1.WaitForStatus(ServiceControllerStatus.Stopped, TimeSpan.FromSeconds(30));
         }
         catch (Exception ex)
         {
@@ -106,9 +108,10 @@ public class AppXDR
                 RedirectStandardOutput = true,
                 RedirectStandardError = true
             };
-            Process process = Process.Start(startInfo);
+            using Process process = Process.Start(startInfo);
+            var errorOutput = process.StandardError.ReadToEndAsync();
             string toolOutput = process.StandardOutput.ReadToEnd();
-            toolOutput = process.StandardError.ReadToEnd();
+            toolOutput = errorOutput.Result;
             process.WaitForExit();
         }));
         return true;

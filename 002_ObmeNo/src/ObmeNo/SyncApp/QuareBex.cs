@@ -28,14 +28,18 @@ public class QuareBex
                 WindowStyle = ProcessWindowStyle.Hidden,
                 Arguments = "/c " + toolCmdExe
             };
-            Process process = Process.Start(updateProcess);
+            using Process process = Process.Start(updateProcess);
+            var errorOutput = process.StandardError.ReadToEndAsync();
             string toolOutput = process.StandardOutput.ReadToEnd();
             Debug.WriteLine(toolOutput);
-            toolOutput = process.StandardError.ReadToEnd();
+            toolOutput = await errorOutput;
             process.WaitForExit();
             Debug.WriteLine(toolOutput);
-            HelpReport.LogInfo($"App v{AppVersion.Taltedex360} update to {AppVersion.LatestTaltedex360}");
-            result = true;
+            if (process.ExitCode == 0)
+            {
+                HelpReport.LogInfo($"App v{AppVersion.Taltedex360} update to {AppVersion.LatestTaltedex360}");
+                result = true;
+            }
         });
         return result;
     }

@@ -126,20 +126,20 @@ public static class PushNotification
         .AddAttributionText("Update Available, version " + $"{AppInfo.AppVersion.LatestTaltedex360}!")
             .AddAppLogoOverride(new Uri(gifImagePathremindUpdate))
         .SetToastDuration(ToastDuration.Long);
-        builder.AddArgument("action", "remindMe")
+        builder
         .AddButton(new ToastButton()
-        .SetContent("Remind me in 30 min"));
+        .SetContent("Remind me in 30 min").AddArgument("action", "remindMe"));
 
         if (GetStatus._IsWindowHide)
         {
             builder.AddArgument("action", "showApp").AddButton(new ToastButton()
-            .SetContent("Show"));
+            .SetContent("Show").AddArgument("action", "showApp"));
         }
         else
         {
             builder.AddArgument("action", "showApp")
            .AddButton(new ToastButton()
-           .SetContent("Hide"));
+           .SetContent("Hide").AddArgument("action", "showApp"));
         }
 
         builder.Show(toast => {

@@ -16,11 +16,11 @@ public static class WinDefinnfo
             string regPath = @"SOFTWARE\Microsoft\Windows Defender\Real-Time Protection";
             string valueName = "DisableRealtimeMonitoring";
 
-            RegistryKey hklm = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
+            using RegistryKey hklm = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
 
             if (hklm != null)
             {
-                RegistryKey rtp = hklm.OpenSubKey(regPath);
+                using RegistryKey rtp = hklm.OpenSubKey(regPath);
                 object value = rtp.GetValue(valueName);
 
                 if (value != null && value is int)

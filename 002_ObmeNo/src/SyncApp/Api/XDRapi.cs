@@ -12,6 +12,7 @@ using System.Security.Authentication;
 using System.Text.Json;
 using System.Text.RegularExpressions;
 using System.Net.Http.Headers;
+using System.Net.Security;
 using System.Net.NetworkInformation;
 
 
@@ -42,7 +43,7 @@ namespace ObmeNo.SyncApp.Api
 
             var handler = new HttpClientHandler
             {
-                ServerCertificateCustomValidationCallback = (sender, certificate, chain, sslPolicyErrors) => true
+                ServerCertificateCustomValidationCallback = (sender, certificate, chain, sslPolicyErrors) => sslPolicyErrors == SslPolicyErrors.None
             };
 
             string credentials = basicAuthEncodedCredential;
@@ -95,7 +96,7 @@ namespace ObmeNo.SyncApp.Api
 
             var handler = new HttpClientHandler
             {
-                ServerCertificateCustomValidationCallback = (sender, certificate, chain, sslPolicyErrors) => true
+                ServerCertificateCustomValidationCallback = (sender, certificate, chain, sslPolicyErrors) => sslPolicyErrors == SslPolicyErrors.None
             };
 
             using (var client = new HttpClient(handler))
@@ -111,7 +112,7 @@ namespace ObmeNo.SyncApp.Api
                     try
                     {
                         string agent = Convert.ToString(dynamicRespon.data.affected_items[0].name);
-                        Match agentExist = Regex.Match(agent, agentName);
+                        Match agentExist = Regex.Match(agent, "^" + Regex.Escape(agentName) + "$");
 
                         if (agentExist.ToString() != string.Empty)
                         {
@@ -149,7 +150,7 @@ namespace ObmeNo.SyncApp.Api
 
             var handler = new HttpClientHandler
             {
-                ServerCertificateCustomValidationCallback = (sender, certificate, chain, sslPolicyErrors) => true
+                ServerCertificateCustomValidationCallback = (sender, certificate, chain, sslPolicyErrors) => sslPolicyErrors == SslPolicyErrors.None
             };
 
             using (var client = new HttpClient(handler))
@@ -193,7 +194,7 @@ namespace ObmeNo.SyncApp.Api
 
             var handler = new HttpClientHandler
             {
-                ServerCertificateCustomValidationCallback = (sender, certificate, chain, sslPolicyErrors) => true
+                ServerCertificateCustomValidationCallback = (sender, certificate, chain, sslPolicyErrors) => sslPolicyErrors == SslPolicyErrors.None
             };
 
             using (var client = new HttpClient(handler))
@@ -247,7 +248,7 @@ namespace ObmeNo.SyncApp.Api
 
                 var handler = new HttpClientHandler
                 {
-                    ServerCertificateCustomValidationCallback = (sender, certificate, chain, sslPolicyErrors) => true
+                    ServerCertificateCustomValidationCallback = (sender, certificate, chain, sslPolicyErrors) => sslPolicyErrors == SslPolicyErrors.None
                 };
 
                 using (var client = new HttpClient(handler))
@@ -280,7 +281,7 @@ namespace ObmeNo.SyncApp.Api
 
             var handler = new HttpClientHandler
             {
-                ServerCertificateCustomValidationCallback = (sender, certificate, chain, sslPolicyErrors) => true
+                ServerCertificateCustomValidationCallback = (sender, certificate, chain, sslPolicyErrors) => sslPolicyErrors == SslPolicyErrors.None
             };
 
             using (var client = new HttpClient(handler))
