@@ -606,7 +606,12 @@ public class MainWindowViewModel : ViewModelBase
         get => _TFAsecretCode;
         set
         {
-            this.RaiseAndSetIfChanged(ref _TFAsecretCode, Regex.Replace(value, @"\D", string.Empty));
+            this.RaiseAndSetIfChanged(ref _TFAsecretCode, value);
+            Match match = Regex.Match(_TFAsecretCode, @"\d+");
+            if (match != null)
+            {
+                _TFAsecretCode = match.ToString();
+            }
         }
     }
 
