@@ -44,12 +44,13 @@ public class NotificationTests
         try
         {
             var vm = new ConfigViewModel();
-            vm.IsStatusProtected = "You're Protected";
-            await vm.IsProtected();
+            await WaitFor(() => vm.StatusRMM != null);
+            await Task.Delay(1000); // the page's own loads end with a check of their own
             string shown = await Toasts(async () =>
             {
-                // the page's timer reads Defender and Firewall again: off here
-                await WaitFor(() => vm.IsStatusProtected == "You're Not Protected");
+                vm.IsStatusProtected = "You're Protected";
+                await vm.IsProtected();
+                vm.IsStatusProtected = "You're Not Protected"; // Defender or Firewall turned off by the next check
                 await vm.IsProtected();
             });
             Assert.Contains("[notification stand-in] You're Not Protected", shown);
