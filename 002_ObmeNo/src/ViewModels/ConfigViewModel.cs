@@ -1059,7 +1059,7 @@ public class ConfigViewModel : PageViewModelBase
     public ICommand bWindef { get;}
     public async void b_Windef()
     {
-        WinDefinnfo.Open();
+        WinDefInfo.Open();
     }
     bool _bWindefIsEnabled;
     public bool bWindefIsEnabled
@@ -1109,7 +1109,7 @@ public class ConfigViewModel : PageViewModelBase
     {
         if (ObmeNo.Conn.GetStatus.IsConfig)
         {
-            bool Windef = WinDefinnfo.GetRegistry(); 
+            bool Windef = WinDefInfo.GetRegistry(); 
             bool Firewall = Firewallinfo.GetRegistry();
             if (Windef & Firewall)
             {

@@ -4,7 +4,7 @@ using System.Diagnostics;
 
 namespace ObmeNo.SysInfo;
 
-public static class WinDefinnfo
+public static class WinDefInfo
 {
     [System.Runtime.InteropServices.DllImport("shell32.dll", EntryPoint = "ShellExecute", SetLastError = true)]
     private static extern IntPtr ShellExecute(IntPtr hwnd, string lpOperation, string lpFile, string lpParameters, string lpDirectory, int nShowCmd);
