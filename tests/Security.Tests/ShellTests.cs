@@ -84,7 +84,7 @@ public class ShellTests
     {
         using var gone = Process.Start("true");
         gone.WaitForExit();
-        DbLite.appActivity(DbLite.GetDatabaseInstance(), new AppActivity { ID = AppVersion.AppID, IsOpenedApp = true, CurrentPID = gone.Id });
+        DbLite.SaveAppActivity(DbLite.GetDatabaseInstance(), new AppActivity { ID = AppVersion.AppID, IsOpenedApp = true, CurrentPID = gone.Id });
         await new ObmeNo.App().CheckAppRunning();
         Assert.False(GetStatus.IsAppExitOnTray);
         Assert.Equal(0, DbLite.GetAppActivity(DbLite.GetDatabaseInstance()).OtherPID);
@@ -94,7 +94,7 @@ public class ShellTests
         using var second = Process.Start("./ObmeNo360Guard.exe", "30");
         try
         {
-            DbLite.appActivity(DbLite.GetDatabaseInstance(), new AppActivity { ID = AppVersion.AppID, IsOpenedApp = true, CurrentPID = first.Id });
+            DbLite.SaveAppActivity(DbLite.GetDatabaseInstance(), new AppActivity { ID = AppVersion.AppID, IsOpenedApp = true, CurrentPID = first.Id });
             await new ObmeNo.App().CheckAppRunning();
             Assert.True(GetStatus.IsAppExitOnTray);
             var activity = DbLite.GetAppActivity(DbLite.GetDatabaseInstance());

@@ -94,7 +94,7 @@ public class SignInTests
     [AvaloniaFact]
     public async Task SaseConfig_IsKept_AfterLogoutAndSecondSignIn()
     {
-        DbLite.appActivity(DbLite.GetDatabaseInstance(), new AppActivity { ID = ObmeNo.AppInfo.AppVersion.AppID, IsOpenedApp = true });
+        DbLite.SaveAppActivity(DbLite.GetDatabaseInstance(), new AppActivity { ID = ObmeNo.AppInfo.AppVersion.AppID, IsOpenedApp = true });
         var vm = new MainWindowViewModel();
         var window = new MainWindow { DataContext = vm };
         window.Show();
@@ -124,7 +124,7 @@ public class SignInTests
         Assert.NotEqual("tfauser123", stored);
 
         var next = new MainWindowViewModel();
-        Assert.Equal("tfauser@obmeno.example", next.UsernameN);
+        Assert.Equal("tfauser@obmeno.example", next.Username);
         Assert.Equal("tfauser123", next.Password);
         Assert.True(next.IsRememberMe);
 

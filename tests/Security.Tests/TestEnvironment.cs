@@ -46,7 +46,7 @@ public static class TestEnvironment
     public static ObmeNo.ViewModels.MainWindowViewModel Login(ObmeNo.ViewModels.MainWindowViewModel vm, string email, string password, bool remember = false)
     {
         vm.IsRememberMe = remember;
-        vm.UsernameN = email;
+        vm.Username = email;
         vm.Password = password;
         vm.LoginCommand.Execute(null);
         return vm;

@@ -15,7 +15,7 @@ public class UpdateTests
 
     private static QuareBex.ViewModels.MainViewModel StartQuareBex(string url)
     {
-        DbLite.appUpdate(DbLite.GetDatabaseInstance(), new AppUpdate { ID = AppVersion.AppID, IsAppUpdate = url != null, Url = url ?? "" });
+        DbLite.SaveAppUpdate(DbLite.GetDatabaseInstance(), new AppUpdate { ID = AppVersion.AppID, IsAppUpdate = url != null, Url = url ?? "" });
         AppRun.IsStart = true;
         return new QuareBex.ViewModels.MainViewModel();
     }

@@ -20,7 +20,7 @@ public class WindowTests
     public void MainWindow_ShowsLoginForm_VersionPopupOnHover_AndHidesOnClose()
     {
         // written at start by App.OnFrameworkInitializationCompleted
-        DbLite.appActivity(DbLite.GetDatabaseInstance(), new ObmeNo.Models.AppActivity { ID = ObmeNo.AppInfo.AppVersion.AppID, IsOpenedApp = true });
+        DbLite.SaveAppActivity(DbLite.GetDatabaseInstance(), new ObmeNo.Models.AppActivity { ID = ObmeNo.AppInfo.AppVersion.AppID, IsOpenedApp = true });
         var vm = new MainWindowViewModel();
         var window = new MainWindow { DataContext = vm };
         window.Show();
@@ -46,7 +46,7 @@ public class WindowTests
     [AvaloniaFact]
     public async Task TrayExit_ShowsExitPromptOnce_AndNoHidesIt()
     {
-        DbLite.appActivity(DbLite.GetDatabaseInstance(), new ObmeNo.Models.AppActivity { ID = ObmeNo.AppInfo.AppVersion.AppID, IsOpenedApp = true });
+        DbLite.SaveAppActivity(DbLite.GetDatabaseInstance(), new ObmeNo.Models.AppActivity { ID = ObmeNo.AppInfo.AppVersion.AppID, IsOpenedApp = true });
         var vm = new MainWindowViewModel();
         var window = new MainWindow { DataContext = vm };
         window.Show();

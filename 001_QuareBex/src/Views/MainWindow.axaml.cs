@@ -3,6 +3,7 @@ using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Threading;
+using ObmeNo.AppInfo;
 using ObmeNo.Conn;
 using ObmeNo.Models;
 using QuareBex.Models;
@@ -74,14 +75,14 @@ public partial class MainWindow : Window
 
         AppUpdate appUpdate = new AppUpdate()
         {
-            ID = 8630004,
+            ID = AppVersion.AppID,
             IsAppUpdate = true,
             RemindUpdate = 0,
             PosX = x,
             PosY = y,
             Url = string.Empty,
         };
-        DbLite.appUpdate(DbLite.GetDatabaseInstance(), appUpdate);
+        DbLite.SaveAppUpdate(DbLite.GetDatabaseInstance(), appUpdate);
         base.OnUnloaded(e);
     }
 
@@ -105,25 +106,24 @@ public partial class MainWindow : Window
             Process? proc = Process.Start(procStartInfo);
             string result = proc!.StandardOutput.ReadToEnd();
 
-            string regex = Regex.Match(result, @"ObmeNo360Guard.+").ToString();
             string Pattern = @"ObmeNo360Guard.+";
-            MatchCollection matchesGoogle = Regex.Matches(result, Pattern);
+            MatchCollection matches = Regex.Matches(result, Pattern);
 
-            foreach (Match match in matchesGoogle)
+            foreach (Match match in matches)
             {
                 if (idFound == 0)
                 {
-                    string string1 = Regex.Replace(Regex.Match(match.Value.ToString(), @"Guard.+\s+\d+\s+Console").ToString(),
+                    string pid = Regex.Replace(Regex.Match(match.Value, @"Guard.+\s+\d+\s+Console").ToString(),
                            @"\s+|Console|Guard\.|\s|\.|exe", "");
-                    await Kill360Guard(Convert.ToInt32(string1));
+                    await Kill360Guard(Convert.ToInt32(pid));
                     Trace.WriteLine($"---First PID 360 Guard: {pidFound} id:{idFound}");
                 }
 
                 if (idFound > 0)
                 {
-                    string string1 = Regex.Replace(Regex.Match(match.Value.ToString(), @"Guard.+\s+\d+\s+Console").ToString(),
+                    string pid = Regex.Replace(Regex.Match(match.Value, @"Guard.+\s+\d+\s+Console").ToString(),
                             @"\s+|Console|Guard\.|\s|\.|exe", "");
-                    pidFound = string1;
+                    pidFound = pid;
                     Trace.WriteLine($"---KILL {pidFound} id:{idFound}");
                 }
                 idFound++;

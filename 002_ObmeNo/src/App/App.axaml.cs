@@ -159,7 +159,7 @@ public partial class App : Application, INotifyPropertyChanged
                     Url = String.Empty
                 };
         
-                DbLite.appUpdate(DbLite.GetDatabaseInstance(), aUpdate);
+                DbLite.SaveAppUpdate(DbLite.GetDatabaseInstance(), aUpdate);
                 /* Store database */
                 await CheckAppRunning();
                 if (!GetStatus.IsAppExitOnTray)
@@ -172,7 +172,7 @@ public partial class App : Application, INotifyPropertyChanged
                     OtherPID = 0
                 };
                     
-                DbLite.appActivity(DbLite.GetDatabaseInstance(), runStatus);
+                DbLite.SaveAppActivity(DbLite.GetDatabaseInstance(), runStatus);
                 }
             }
             else
@@ -205,7 +205,7 @@ public partial class App : Application, INotifyPropertyChanged
                     Url = AppVersion.Latest360WinUrl
                 };
         
-                DbLite.appUpdate(DbLite.GetDatabaseInstance(), appUpdate);
+                DbLite.SaveAppUpdate(DbLite.GetDatabaseInstance(), appUpdate);
                 PushNotification.InfoUpdate();
             }
             
@@ -252,7 +252,7 @@ public partial class App : Application, INotifyPropertyChanged
                                 OtherPID = 0
                             };
 
-                            DbLite.appActivity(DbLite.GetDatabaseInstanceOther(), runStatus);
+                            DbLite.SaveAppActivity(DbLite.GetDatabaseInstanceOther(), runStatus);
                             Dispatcher.UIThread.Invoke(() =>
                             {
                                 Show();
@@ -316,7 +316,7 @@ public partial class App : Application, INotifyPropertyChanged
                                     OtherPID = nProcessID
                                 };
                         
-                                DbLite.appActivity(DbLite.GetDatabaseInstance(), runStatus);
+                                DbLite.SaveAppActivity(DbLite.GetDatabaseInstance(), runStatus);
                                 Dispatcher.UIThread.Invoke(() =>
                                 {
                                     Exit();
@@ -360,21 +360,19 @@ public partial class App : Application, INotifyPropertyChanged
 
             string output = process.StandardOutput.ReadToEnd();
                     
-            var found = System.Text.RegularExpressions.Regex.Match(output, $"ObmeNo360Guard.+");
-            
             string pattern = "ObmeNo360Guard.+";
             System.Text.RegularExpressions.MatchCollection matches = System.Text.RegularExpressions.Regex.Matches(output, pattern);
             
             foreach (System.Text.RegularExpressions.Match match in matches)
             {
                 if (idFound == 0) {
-                    var _pidSearch = System.Text.RegularExpressions.Regex.Match(match.Value.ToString(), $"Guard.+\\s+\\d+\\s+Console");
+                    var _pidSearch = System.Text.RegularExpressions.Regex.Match(match.Value, $"Guard.+\\s+\\d+\\s+Console");
                     var PID = System.Text.RegularExpressions.Regex.Replace(_pidSearch.ToString(), "\\s+|Console|Guard\\.|\\s|\\.|exe", "");
                     Trace.WriteLine($"---First PID 360 Guard: {pidFound} id:{idFound}");
                 }
 
                 if (idFound > 0) {
-                    var _pidSearch = System.Text.RegularExpressions.Regex.Match(match.Value.ToString(), $"Guard.+\\s+\\d+\\s+Console");
+                    var _pidSearch = System.Text.RegularExpressions.Regex.Match(match.Value, $"Guard.+\\s+\\d+\\s+Console");
                     var PID = System.Text.RegularExpressions.Regex.Replace(_pidSearch.ToString(), "\\s+|Console|Guard\\.|\\s|\\.|exe", "");
                     pidFound = PID;
                     
@@ -390,7 +388,7 @@ public partial class App : Application, INotifyPropertyChanged
                         OtherPID = Convert.ToInt32(pidFound)
                     };
                         
-                    DbLite.appActivity(DbLite.GetDatabaseInstance(), runStatus);
+                    DbLite.SaveAppActivity(DbLite.GetDatabaseInstance(), runStatus);
                 }
                 
                 idFound += 1;

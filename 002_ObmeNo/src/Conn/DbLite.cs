@@ -119,7 +119,7 @@ public static class DbLite
         }
     }
 
-    public static void appUpdate(SqliteConnection db, AppUpdate appupdate)
+    public static void SaveAppUpdate(SqliteConnection db, AppUpdate appupdate)
     {
         using (var cmd = new SqliteCommand(
                    "REPLACE INTO AppUpdate (ID, IsAppUpdate, RemindUpdate, PosX, PosY, Url) VALUES (@ID, @IsAppUpdate, @RemindUpdate, @PosX, @PosY, @Url)",
@@ -135,7 +135,7 @@ public static class DbLite
         }
     }
 
-    public static void appActivity(SqliteConnection db, AppActivity activity)
+    public static void SaveAppActivity(SqliteConnection db, AppActivity activity)
     {
         using (var cmd = new SqliteCommand(
                    "REPLACE INTO AppActivity (ID, IsOpenedApp, CurrentPID, OtherPID) VALUES (@ID, @IsOpenedApp, @CurrentPID, @OtherPID)",

@@ -15,7 +15,7 @@ namespace ObmeNo.SyncApp
         static string authToken;
         public async Task<bool> Win_x86_RMMinstalling()
         {
-            bool HYdownloaded = false;
+            bool installed = false;
 
             await Task.Run(async () =>
             {
@@ -38,14 +38,14 @@ namespace ObmeNo.SyncApp
                 s = await errorOutput;
                 Debug.WriteLine(s);
                 p.WaitForExit();
-                HYdownloaded = p.ExitCode == 0;
+                installed = p.ExitCode == 0;
             });
-            return HYdownloaded;
+            return installed;
         }
 
         public async Task<string> Win_x86_RMMinstalling_activation(string token)
         {
-            string Ret_stat = string.Empty;
+            string status = string.Empty;
             GetRMM.Token = token;
             string mainDir = DirectoryManager.Local86AppPath() ?? "";
             string baseURL = "https://api.rmm-server.example";
@@ -84,13 +84,13 @@ namespace ObmeNo.SyncApp
             string ret = Convert.ToString(Regex.Match(s, "Installer token has expired"));
             if (!ret.Equals(string.Empty))
             {
-                Ret_stat = "Expired";
-                File.WriteAllText("activation", Ret_stat);
+                status = "Expired";
+                File.WriteAllText("activation", status);
 
             }
             else
             {
-                Ret_stat = "Success";
+                status = "Success";
             }
 
             Debug.WriteLine(s);
@@ -102,7 +102,7 @@ namespace ObmeNo.SyncApp
             GetRMM.clientID = string.Empty;
             GetRMM.rdp = string.Empty;
             GetRMM.siteID = string.Empty;
-            return Ret_stat;
+            return status;
         }
 
         public async Task<bool> IsRMMinstall()
@@ -124,11 +124,11 @@ namespace ObmeNo.SyncApp
                 using var p = Process.Start(pStartInfo);
                 var errorOutput = p.StandardError.ReadToEndAsync();
                 string s = p.StandardOutput.ReadToEnd();
-                string RMM = Convert.ToString(Regex.Match(s, "obmenormmagent\\.exe"));
-                string RMM2 = Convert.ToString(Regex.Match(s, "unins000\\.exe"));
-                if (!RMM.Equals(string.Empty))
+                string agentExe = Convert.ToString(Regex.Match(s, "obmenormmagent\\.exe"));
+                string uninstallerExe = Convert.ToString(Regex.Match(s, "unins000\\.exe"));
+                if (!agentExe.Equals(string.Empty))
                 {
-                    if (!RMM2.Equals(string.Empty))
+                    if (!uninstallerExe.Equals(string.Empty))
                     {
                         Debug.WriteLine("RMM ready..");
                         isTaltedexRMM = true;
@@ -154,7 +154,7 @@ namespace ObmeNo.SyncApp
 
         public async Task<bool> IsRMMagentrunning()
         {
-            bool isTaltedexRMM = false;
+            bool isRunning = false;
             string mainDirMeshAgent = DirectoryManager.Local86MeshAgent() ?? "";
             string command = "cd " + mainDirMeshAgent + " && meshagent.exe state";
             await Task.Run(() =>
@@ -170,22 +170,22 @@ namespace ObmeNo.SyncApp
                 using var p = Process.Start(pStartInfo);
                 var errorOutput = p.StandardError.ReadToEndAsync();
                 string s = p.StandardOutput.ReadToEnd();
-                string RMM = Convert.ToString(Regex.Match(s, "RUNNING"));
-                if (!RMM.Equals(string.Empty))
+                string running = Convert.ToString(Regex.Match(s, "RUNNING"));
+                if (!running.Equals(string.Empty))
                 {
                     Debug.WriteLine("meshagent running");
-                    isTaltedexRMM = true;
+                    isRunning = true;
                 }
                 s = errorOutput.Result;
                 Debug.WriteLine(s);
                 p.WaitForExit();
             });
-            return isTaltedexRMM;
+            return isRunning;
         }
 
         public async Task<bool> IsRMMmeshagentInstall()
         {
-            bool isTaltedexRMM = false;
+            bool isInstall = false;
             string mainDirMeshAgent = DirectoryManager.Local86AppPath() + "RMM";
             string command = "cd " + mainDirMeshAgent + " && dir";
             await Task.Run(async () =>
@@ -204,13 +204,13 @@ namespace ObmeNo.SyncApp
                 string meshagentExe = Convert.ToString(Regex.Match(s, "meshagent\\.exe"));
                 if (!meshagentExe.Equals(string.Empty))
                 {
-                    isTaltedexRMM = true;
+                    isInstall = true;
                 }
                 s = errorOutput.Result;
                 Debug.WriteLine(s);
                 p.WaitForExit();
             });
-            return isTaltedexRMM;
+            return isInstall;
         }
     }
 }

@@ -1,6 +1,4 @@
-using Avalonia.Media;
 using System.Diagnostics;
-using System.Runtime.Intrinsics.Arm;
 using System.ServiceProcess;
 using System.Text.RegularExpressions;
 using ObmeNo.Dir;
@@ -10,10 +8,10 @@ namespace ObmeNo.SyncApp;
 
 public class AppXDR
 {
-    public async Task<bool> x86()
+    public async Task<bool> IsXDRinstall()
     {
-        bool resultAppX = false;
-        await Task.Run((Action)(() =>
+        bool isInstall = false;
+        await Task.Run(() =>
         {
             string toolCmdExe = "cd " + DirectoryManager.Local86XDRAgent() + " && dir";
             ProcessStartInfo startInfo = new ProcessStartInfo
@@ -33,17 +31,17 @@ public class AppXDR
             string isContainManageAgents = Convert.ToString(Regex.Match(toolOutput, "manage_agents\\.exe"));
             if (isContainAgentAuth != string.Empty && isContainManageAgents != string.Empty)
             {
-                resultAppX = true;
+                isInstall = true;
             }
             toolOutput = errorOutput.Result;
             process.WaitForExit();
-        }));
-        return resultAppX;
+        });
+        return isInstall;
     }
 
     public async Task CreateAgentWazuhService()
     {
-        await Task.Run((Action)(() =>
+        await Task.Run(() =>
         {
             string toolCmdExe = "cd " + DirectoryManager.Local86XDRAgent() + " && xdr-agent install-service";
             ProcessStartInfo startInfo = new ProcessStartInfo
@@ -61,7 +59,7 @@ public class AppXDR
             string toolOutput = process.StandardOutput.ReadToEnd();
             toolOutput = errorOutput.Result;
             process.WaitForExit();
-        }));
+        });
     }
 
     public async Task StartAgentWazuhService()
@@ -96,7 +94,7 @@ public class AppXDR
 
     public async Task<bool> OSX()
     {
-        await Task.Run((Action)(() =>
+        await Task.Run(() =>
         {
             string toolCmdExe = "cd ~/Desktop";
             ProcessStartInfo startInfo = new ProcessStartInfo
@@ -113,7 +111,7 @@ public class AppXDR
             string toolOutput = process.StandardOutput.ReadToEnd();
             toolOutput = errorOutput.Result;
             process.WaitForExit();
-        }));
+        });
         return true;
     }
 }

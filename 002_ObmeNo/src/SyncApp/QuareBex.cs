@@ -1,5 +1,3 @@
-using Avalonia;
-using Avalonia.Media;
 using ObmeNo.Log;
 using System;
 using System.Diagnostics;

@@ -1,5 +1,4 @@
 using System.Diagnostics;
-using System.Runtime.Intrinsics.Arm;
 using ObmeNo.AppInfo;
 using ObmeNo.Dir;
 using ObmeNo.Log;
@@ -13,7 +12,7 @@ public class UninstallApp
         HelpReport.LogInfo($"[Update v{AppVersion.Taltedex360}] Meshagent stopped");
         bool resultMeshAgent_STOP = false;
         await Task.Delay(2000);
-        await Task.Run((Action) (() =>
+        await Task.Run(() =>
         {
             string pathExePath = DirectoryManager.Local86MeshAgent() ?? "";
             string toolCmdExe = "cd " + pathExePath + " && meshagent.exe -stop";
@@ -33,7 +32,7 @@ public class UninstallApp
             toolOutput = errorOutput.Result;
             process.WaitForExit();
             resultMeshAgent_STOP = process.ExitCode == 0;
-        }));
+        });
         await Task.Delay(3000);
         return resultMeshAgent_STOP;
     }
@@ -42,7 +41,7 @@ public class UninstallApp
     {
         HelpReport.LogInfo($"[Update v{AppVersion.Taltedex360}] Uninstalling meshagent");
         bool resultMeshAgent_Uninstall = false;
-        await Task.Run((Action)(() =>
+        await Task.Run(() =>
         {
             string pathExePath = DirectoryManager.Local86MeshAgent() ?? "";
             string toolCmdExe = "cd " + pathExePath + " && meshagent.exe -fulluninstall";
@@ -62,7 +61,7 @@ public class UninstallApp
             toolOutput = errorOutput.Result;
             process.WaitForExit();
             resultMeshAgent_Uninstall = process.ExitCode == 0;
-        }));
+        });
         await Task.Delay(3000);
         return resultMeshAgent_Uninstall;
     }
@@ -71,7 +70,7 @@ public class UninstallApp
     {
         HelpReport.LogInfo($"[Update v{AppVersion.Taltedex360}] Uninstalling RMM service");
         bool resultRMM_Uninstall = false;
-        await Task.Run((Action)(() =>
+        await Task.Run(() =>
         {
             string pathExePath = DirectoryManager.Local86AppPath() ?? "";
             string toolCmdExe = "cd " + pathExePath + "\\RMM && unins000.exe /VERYSILENT && ping 127.0.0.1 -n 2";
@@ -92,7 +91,7 @@ public class UninstallApp
             toolOutput = errorOutput.Result;
             process.WaitForExit();
             resultRMM_Uninstall = process.ExitCode == 0;
-        }));
+        });
         await Task.Delay(3000);
         return resultRMM_Uninstall;
     }
@@ -100,7 +99,7 @@ public class UninstallApp
     public async Task<bool> UninstallSASE()
     {
         bool resultSASE_Uninstall = false;
-        await Task.Run((Action)(() =>
+        await Task.Run(() =>
         {
             string pathExePath = DirectoryManager.Local86AppPath() ?? "";
             string toolCmdExe = "cd " + pathExePath + "SASE && unins000.exe /VERYSILENT";
@@ -121,7 +120,7 @@ public class UninstallApp
             toolOutput = errorOutput.Result;
             process.WaitForExit();
             resultSASE_Uninstall = process.ExitCode == 0;
-        }));
+        });
         await Task.Delay(3000);
         return resultSASE_Uninstall;
     }

@@ -15,15 +15,15 @@ public static class PushNotification
    
     public static void InfoProtection()
     {
-        string gifImagePathProtected = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Assets", "Protected.png");
-        string gifImagePathNotProtected = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Assets", "NotProtected.png");
+        string imagePathProtected = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Assets", "Protected.png");
+        string imagePathNotProtected = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Assets", "NotProtected.png");
 
         if (GetStatus.Protected == "You're Protected")
         {
             var toast = new ToastContentBuilder()
                 .AddText(GetStatus.Protected)
                 .AddAttributionText("Your computer is fully protected and not at risk")
-                    .AddAppLogoOverride(new Uri(gifImagePathProtected))
+                    .AddAppLogoOverride(new Uri(imagePathProtected))
             .AddVisualChild(
                 new AdaptiveProgressBar()
                 {
@@ -41,7 +41,7 @@ public static class PushNotification
             var toast = new ToastContentBuilder()
                 .AddText(GetStatus.Protected)
                 .AddAttributionText("Your computer is not fully protected maybe at risk")
-                    .AddAppLogoOverride(new Uri(gifImagePathNotProtected))
+                    .AddAppLogoOverride(new Uri(imagePathNotProtected))
             .AddVisualChild(
                 new AdaptiveProgressBar()
                 {
@@ -120,11 +120,11 @@ public static class PushNotification
 
     public static void ShowUpdate()
     {
-        string gifImagePathremindUpdate = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Assets", "taltedex-update.png");
+        string imagePathUpdate = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Assets", "taltedex-update.png");
         var builder = new ToastContentBuilder()
-        .AddText(string.Format("Software Update Available"))
+        .AddText("Software Update Available")
         .AddAttributionText("Update Available, version " + $"{AppInfo.AppVersion.LatestTaltedex360}!")
-            .AddAppLogoOverride(new Uri(gifImagePathremindUpdate))
+            .AddAppLogoOverride(new Uri(imagePathUpdate))
         .SetToastDuration(ToastDuration.Long);
         builder
         .AddButton(new ToastButton()

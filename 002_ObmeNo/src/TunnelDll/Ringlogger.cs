@@ -7,9 +7,6 @@ namespace ObmeNo.TunnelDll
 {
     public sealed class Ringlogger : IDisposable
     {
-        /// <summary>Cursor meaning "every line still in the ring, oldest first".</summary>
-        public const uint CursorAll = uint.MaxValue;
-
         private const uint Magic = 0xbadbabe;
         private const int MaxLineLength = 512;
         private const int MaxLines = 2048;

@@ -1,13 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
-using System.Diagnostics.Eventing.Reader;
 using System.IO;
 using System.Reactive;
 using System.Runtime.CompilerServices;
-using System.Security.Claims;
 using System.Security.Cryptography;
-using System.Security.Policy;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Timers;
@@ -22,7 +19,6 @@ using ObmeNo.SyncApp.Api;
 using ObmeNo.SysInfo;
 using ObmeNo.TunnelDll;
 using Microsoft.Toolkit.Uwp.Notifications;
-using Microsoft.Win32;
 using ReactiveUI;
 
 namespace ObmeNo.ViewModels;
@@ -157,7 +153,7 @@ public class ConfigViewModel : PageViewModelBase
             File.Delete("activation");
         }
 
-        bool progr = false;
+        bool isMeshInstall = false;
         bool FailedActivate = false;
         CProgressVisible = true;
         CProgressColor = "Red";
@@ -166,7 +162,7 @@ public class ConfigViewModel : PageViewModelBase
             if (!FailedActivate)
             {
 
-                if (!progr)
+                if (!isMeshInstall)
                 {
 
                     AppRMM mesh = new AppRMM();
@@ -174,12 +170,12 @@ public class ConfigViewModel : PageViewModelBase
                     if (RMMmeshInstall)
                     {
                         Trace.WriteLine($"check installing... {RMMmeshInstall}");
-                        progr = true;
+                        isMeshInstall = true;
                     }
                     else if (!RMMmeshInstall)
                     {
                         Trace.WriteLine($"check installing... {RMMmeshInstall}");
-                        progr = false;
+                        isMeshInstall = false;
                     }
 
                     string path = "activation";
@@ -195,7 +191,7 @@ public class ConfigViewModel : PageViewModelBase
                     }
                     Thread.Sleep(1500);
                 }
-                if (progr)
+                if (isMeshInstall)
                 {
                     Thread.Sleep(600);
                 }
@@ -359,15 +355,15 @@ public class ConfigViewModel : PageViewModelBase
         Trace.WriteLine("Async XDR run checking...");
         IsXDRbuttonEnable = true;
         AppXDR app = new AppXDR();
-        bool getXDR=await app.x86();
+        bool isXDRinstall=await app.IsXDRinstall();
         OnceLoad++;
 
         if(OnceLoad==1)
         {
            await XDRkeyRemove();
             Task.Run(() => {
-                AppXDR app4 = new AppXDR();
-                app4.RestartNetService();
+                AppXDR xdr = new AppXDR();
+                xdr.RestartNetService();
             });
             Log.HelpReport.LogInfo("XDR service restarted");
         }
@@ -429,15 +425,15 @@ public class ConfigViewModel : PageViewModelBase
         if(SysInfo.GetHardware.ProcessorID!=String.Empty)
         {
         AppXDR app =new AppXDR();
-        bool getXDR=await app.x86();
-        if(getXDR)
+        bool isXDRinstall=await app.IsXDRinstall();
+        if(isXDRinstall)
         {
         if(IsXDR_Run)
         {
             IsXDRbuttonEnable = false;
             Task.Run(() => {
-                AppXDR app4 = new AppXDR();
-                app4.StartAgentWazuhService();
+                AppXDR xdr = new AppXDR();
+                xdr.StartAgentWazuhService();
             });
 
             IsXDR_Run=false;
@@ -458,8 +454,8 @@ public class ConfigViewModel : PageViewModelBase
         {
             IsXDRbuttonEnable = false;
             Task.Run(() => {
-                AppXDR app4 = new AppXDR();
-                app4.StopAgentWazuhService();
+                AppXDR xdr = new AppXDR();
+                xdr.StopAgentWazuhService();
             });
             
             IsXDR_Stop=false;

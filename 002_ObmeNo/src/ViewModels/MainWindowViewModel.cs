@@ -40,13 +40,13 @@ public class MainWindowViewModel : ViewModelBase
     private PageViewModelBase _CurrentPage;
     private string UID { get; set; }
     bool _isRememberMe;
-    string _usernameN;
+    string _username;
     string _Password;
     bool? _IsVisibleSmenu;
     bool? _IsVisibleFormLogin;
     bool? _IsVisibleBLogout;
     bool? _IsVisibleUserControl;
-    XDRapi p = new XDRapi();
+    XDRapi xdrApi = new XDRapi();
 
     public MainWindowViewModel()
     {
@@ -111,7 +111,7 @@ public class MainWindowViewModel : ViewModelBase
         firebaseInit.GetRMMParameter();
 
 
-        (string token, UserRecord userRecord, Exception? err) = await firebaseInit.SignInWithPassword(UsernameN, Password);
+        (string token, UserRecord userRecord, Exception? err) = await firebaseInit.SignInWithPassword(Username, Password);
 
         if (err is null)
         {
@@ -122,7 +122,7 @@ public class MainWindowViewModel : ViewModelBase
             {
                 Trace.WriteLine("Login OK [ID]              : " + userRecord.Uid);
                 Trace.WriteLine($"Login OK [organization_id] : {userData.OrganizationId}");
-                UserModel.Email = UsernameN;
+                UserModel.Email = Username;
 
                 if (userData.TFAid is null)
                 {
@@ -158,7 +158,7 @@ public class MainWindowViewModel : ViewModelBase
 
                 
                 saveLoginData(UID);
-                SaveConfig(UsernameN, Password, UID);
+                SaveConfig(Username, Password, UID);
             }
             else
             {
@@ -175,34 +175,34 @@ public class MainWindowViewModel : ViewModelBase
     }
     private async Task initWazuh(string userGroupStr, string groupStr)
     {
-        await Task.Run(p.GetLatestAuth);
-        await p.CreateGroupIfNotExist("default");
-        await p.CreateGroupIfNotExist(userGroupStr);
-        await p.CreateGroupIfNotExist(groupStr);
+        await Task.Run(xdrApi.GetLatestAuth);
+        await xdrApi.CreateGroupIfNotExist("default");
+        await xdrApi.CreateGroupIfNotExist(userGroupStr);
+        await xdrApi.CreateGroupIfNotExist(groupStr);
 
         await NewAgentRegister(groupStr, userGroupStr);
 
-        AppXDR xDR = new AppXDR();
-        await xDR.CreateAgentWazuhService();
-        await xDR.StartAgentWazuhService();
+        AppXDR appXDR = new AppXDR();
+        await appXDR.CreateAgentWazuhService();
+        await appXDR.StartAgentWazuhService();
     }
-    private async Task NewAgentRegister(string groupStr, string username)
+    private async Task NewAgentRegister(string groupStr, string userGroupStr)
     {
-        bool IsAgentExist = await p.IsAgentExist(Environment.MachineName);
+        bool IsAgentExist = await xdrApi.IsAgentExist(Environment.MachineName);
 
         if (IsAgentExist)
         {
-            string key = await p.GetAgentDataById(AgentData.ID);
-            await p.ImportAgentKeyWithWazuh(key);
+            string key = await xdrApi.GetAgentDataById(AgentData.ID);
+            await xdrApi.ImportAgentKeyWithWazuh(key);
 
-            await p.AssignAgentToGroup(AgentData.ID, "default");
-            await p.AssignAgentToGroup(AgentData.ID, groupStr);
-            await p.AssignAgentToGroup(AgentData.ID, username);
+            await xdrApi.AssignAgentToGroup(AgentData.ID, "default");
+            await xdrApi.AssignAgentToGroup(AgentData.ID, groupStr);
+            await xdrApi.AssignAgentToGroup(AgentData.ID, userGroupStr);
         }
 
-        await EnrollmentAgentViaOssecConf(groupStr, username);
+        await EnrollmentAgentViaOssecConf(groupStr, userGroupStr);
     }
-    public async Task EnrollmentAgentViaOssecConf(string groupStr, string username)
+    public async Task EnrollmentAgentViaOssecConf(string groupStr, string userGroupStr)
     {
         string filePath = DirectoryManager.Local86XDRAgent() + "ossec.conf";
         try
@@ -212,7 +212,7 @@ public class MainWindowViewModel : ViewModelBase
 
             var xmlFragment = "<enrollment><agent_name>" + Environment.MachineName
             + "</agent_name>"
-            + $"<groups>default,{groupStr},{username}</groups>"
+            + $"<groups>default,{groupStr},{userGroupStr}</groups>"
             + "</enrollment>";
 
             XmlDocument fragmentDoc = new XmlDocument();
@@ -397,20 +397,20 @@ public class MainWindowViewModel : ViewModelBase
         }
     }
     
-    public void SaveConfig(string _username, string _password, string _uid)
+    public void SaveConfig(string username, string password, string uid)
     {
         try
         {
             if (IsRememberMe)
             {
-                string passEnc = TaltedexSec.EncryptA(_password, true);
+                string passEnc = TaltedexSec.EncryptA(password, true);
                 var rememberData = new RememberLogin
                 {
                     ID = 1,
                     IsRemember = true,
-                    Username = _username,
+                    Username = username,
                     Password = passEnc,
-                    Uid = _uid
+                    Uid = uid
                 };
 
                 var dbLite = DbLite.GetDatabaseInstance();
@@ -443,7 +443,7 @@ public class MainWindowViewModel : ViewModelBase
                     string passDec = TaltedexSec.DecryptA(rememberLogin.Password, true);
 
                     IsRememberMe = rememberLogin.IsRemember;
-                    UsernameN = rememberLogin.Username;
+                    Username = rememberLogin.Username;
                     Password = passDec;
                 }
                 
@@ -455,12 +455,12 @@ public class MainWindowViewModel : ViewModelBase
         }
     }
 
-    public string UsernameN
+    public string Username
     {
-        get { return _usernameN; }
+        get { return _username; }
         set
         {
-            this.RaiseAndSetIfChanged(ref _usernameN, value);
+            this.RaiseAndSetIfChanged(ref _username, value);
         }
     }
     public string Password
@@ -688,8 +688,8 @@ public class MainWindowViewModel : ViewModelBase
     {
         HelpReport.LogInfo("Update YES");
         IsButtonUpdateEnabled = false;
-        QuareBex hUp = new QuareBex();
-        hUp.UpdateApp();
+        QuareBex quareBex = new QuareBex();
+        quareBex.UpdateApp();
         await Task.Delay(15);
         GetStatus.IsAppExit = true;
     }

@@ -195,7 +195,6 @@ namespace ObmeNo.Views
             var lastHand = string.Empty;
             string appendText;
             TimeSpan ts = stopwatch.Elapsed;
-            string elapsedTime = ts.ToString(@"h\-m\:ss\.fff");
 
             if (ts.TotalHours <= 1)
             {
@@ -221,7 +220,6 @@ namespace ObmeNo.Views
 
         private void tailLog()
         {
-            uint cursorId = Ringlogger.CursorAll;
             while (threadsRunning)
             {
                 try

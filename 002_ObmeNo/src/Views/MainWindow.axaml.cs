@@ -60,7 +60,7 @@ public partial class MainWindow : Window
                 CurrentPID = nProcessID,
                 OtherPID = 0
             };
-            DbLite.appActivity(DbLite.GetDatabaseInstance(), runStatus);
+            DbLite.SaveAppActivity(DbLite.GetDatabaseInstance(), runStatus);
         }
         else
         {
@@ -74,7 +74,7 @@ public partial class MainWindow : Window
                     CurrentPID = nProcessID,
                     OtherPID = 0
                 };
-                DbLite.appActivity(DbLite.GetDatabaseInstance(), runStatus);
+                DbLite.SaveAppActivity(DbLite.GetDatabaseInstance(), runStatus);
             }
         }
     }
@@ -88,7 +88,7 @@ public partial class MainWindow : Window
             CurrentPID = 0,
             OtherPID = 0
         };
-        DbLite.appActivity(DbLite.GetDatabaseInstance(), runStatus);
+        DbLite.SaveAppActivity(DbLite.GetDatabaseInstance(), runStatus);
 
         FrameBorder.Opacity = 0;
     }
@@ -210,7 +210,7 @@ public partial class MainWindow : Window
             PosY = Position.Y,
             Url = AppInfo.AppVersion.Latest360WinUrl
         };
-        DbLite.appUpdate(DbLite.GetDatabaseInstance(), appUpdate);
+        DbLite.SaveAppUpdate(DbLite.GetDatabaseInstance(), appUpdate);
 
         Trace.WriteLine($"{Position.X} {Position.Y}");
 

@@ -1,19 +1,13 @@
-using Avalonia.Data;
 using ObmeNo.Log;
-using Microsoft.Win32;
 using Newtonsoft.Json;
 using System;
 using System.IO;
 using System.Net.Http;
 using System.Text;
 using System.Threading.Tasks;
-using Avalonia.Controls;
-using System.Security.Authentication;
-using System.Text.Json;
 using System.Text.RegularExpressions;
 using System.Net.Http.Headers;
 using System.Net.Security;
-using System.Net.NetworkInformation;
 
 
 namespace ObmeNo.SyncApp.Api
@@ -108,22 +102,22 @@ namespace ObmeNo.SyncApp.Api
                 if (response.IsSuccessStatusCode)
                 {
                     string responseBody = await response.Content.ReadAsStringAsync();
-                    dynamic dynamicRespon = JsonConvert.DeserializeObject(responseBody);
+                    dynamic json = JsonConvert.DeserializeObject(responseBody);
                     try
                     {
-                        string agent = Convert.ToString(dynamicRespon.data.affected_items[0].name);
+                        string agent = Convert.ToString(json.data.affected_items[0].name);
                         Match agentExist = Regex.Match(agent, "^" + Regex.Escape(agentName) + "$");
 
                         if (agentExist.ToString() != string.Empty)
                         {
-                            string agentID = Convert.ToString(dynamicRespon.data.affected_items[0].id);
-                            string agentStatus = Convert.ToString(dynamicRespon.data.affected_items[0].status);
+                            string agentID = Convert.ToString(json.data.affected_items[0].id);
+                            string agentStatus = Convert.ToString(json.data.affected_items[0].status);
 
                             AgentData.ID = agentID;
                             AgentData.Status = agentStatus;
 
-                            System.Diagnostics.Trace.WriteLine($@"Agent ID     : {dynamicRespon.data.affected_items[0].id}");
-                            System.Diagnostics.Trace.WriteLine($@"Agent Status : {dynamicRespon.data.affected_items[0].status}");
+                            System.Diagnostics.Trace.WriteLine($@"Agent ID     : {json.data.affected_items[0].id}");
+                            System.Diagnostics.Trace.WriteLine($@"Agent Status : {json.data.affected_items[0].status}");
 
                             result = true;
                         }
@@ -162,8 +156,8 @@ namespace ObmeNo.SyncApp.Api
                 if (response.IsSuccessStatusCode)
                 {
                     string responseBody = await response.Content.ReadAsStringAsync();
-                    dynamic dynamicRespon = JsonConvert.DeserializeObject(responseBody);
-                    string group = Convert.ToString(dynamicRespon.message);
+                    dynamic json = JsonConvert.DeserializeObject(responseBody);
+                    string group = Convert.ToString(json.message);
                     Match groupExist = Regex.Match(group, "selected groups");
 
                     if (groupExist.ToString() != string.Empty)
@@ -190,7 +184,7 @@ namespace ObmeNo.SyncApp.Api
         {
             string apiUrl = $"{baseUrl}agents/" + agentId + "/key";
             string bearerToken = token;
-            string result = string.Empty; ;
+            string result = string.Empty;
 
             var handler = new HttpClientHandler
             {
@@ -206,11 +200,11 @@ namespace ObmeNo.SyncApp.Api
                 if (response.IsSuccessStatusCode)
                 {
                     string responseBody = await response.Content.ReadAsStringAsync();
-                    dynamic dynamicRespon = JsonConvert.DeserializeObject(responseBody);
+                    dynamic json = JsonConvert.DeserializeObject(responseBody);
                     try
                     {
-                        string _key = Convert.ToString(dynamicRespon.data.affected_items[0].key);
-                        if(_key.ToString() != string.Empty)
+                        string _key = Convert.ToString(json.data.affected_items[0].key);
+                        if(_key != string.Empty)
                         {
                             result = _key;
                         }
