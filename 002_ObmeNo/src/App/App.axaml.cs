@@ -37,13 +37,13 @@ public partial class App : Application, INotifyPropertyChanged
         if (sender is MainWindow && e.NewValue is WindowState state) {
             if (state == WindowState.Minimized) {
                 _isHidden = true;
-                GetStatus._IsWindowHide = _isHidden;
+                GetStatus.IsWindowHide = _isHidden;
                 PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(ShowOrHide)));
                 HelpReport.LogInfo("Window hide");
             }
             else {
                 _isHidden = false;
-                GetStatus._IsWindowHide = _isHidden;
+                GetStatus.IsWindowHide = _isHidden;
                 PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(ShowOrHide)));
                 mainApp?.Show();
                 HelpReport.LogInfo("Window show");

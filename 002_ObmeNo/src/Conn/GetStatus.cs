@@ -8,8 +8,8 @@ public static class GetStatus
     public static bool IsConfig { get; set; }
     public static bool IsRMM_Pageactivation { get; set; }
 
-    public static bool _IsWindowHide { get; set; }
-    public static bool _IsWindowKilled { get; set; }
+    public static bool IsWindowHide { get; set; }
+    public static bool IsWindowKilled { get; set; }
 
     public static int currentRemindUpdate { get; set; }
 

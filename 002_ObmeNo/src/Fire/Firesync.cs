@@ -124,7 +124,7 @@ public class Firesync
 
         UserModel.FirstName = userData.FirstName;
         UserModel.LastName = userData.LastName;
-        UserModel._Description = userData.Description;
+        UserModel.Description = userData.Description;
 
         if (userData.SASEconfig != null)
         {

@@ -8,6 +8,6 @@ namespace ObmeNo.Models
         public static string? DNS { get; set; }
         public static string? FirstName { get; set; }
         public static string? LastName { get; set; }
-        public static string? _Description { get; set; }
+        public static string? Description { get; set; }
     }
 }

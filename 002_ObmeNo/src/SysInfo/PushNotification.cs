@@ -130,7 +130,7 @@ public static class PushNotification
         .AddButton(new ToastButton()
         .SetContent("Remind me in 30 min").AddArgument("action", "remindMe"));
 
-        if (GetStatus._IsWindowHide)
+        if (GetStatus.IsWindowHide)
         {
             builder.AddArgument("action", "showApp").AddButton(new ToastButton()
             .SetContent("Show").AddArgument("action", "showApp"));

@@ -68,7 +68,7 @@ public class ConfigViewModel : PageViewModelBase
         runningApp.Elapsed += AsyncAppRunning; // uses an event instead of a delegate
         runningApp.Start(); // start the timer
     }
-    async Task IsInstall(bool isInstall,bool isActivated,string services)
+    async Task SetInstallStatus(bool isInstall,bool isActivated,string services)
     {
 
         if (!isInstall)
@@ -239,7 +239,7 @@ public class ConfigViewModel : PageViewModelBase
         if (RMMmesh)
         {
             IsRMMtoken = false;
-            IsInstall(true, true, "RMM");
+            SetInstallStatus(true, true, "RMM");
             AppRMM RMMstop = new AppRMM();
             await RMMstop.Win_x86_RMM_STOP();
             RMM_Token = "RMM is activated";
@@ -248,7 +248,7 @@ public class ConfigViewModel : PageViewModelBase
         else
         {
             IsRMMtoken = true;
-            IsInstall(true, false, "RMM");
+            SetInstallStatus(true, false, "RMM");
             Log.HelpReport.LogInfo("User not activated RMM");
         }
     }
@@ -544,7 +544,7 @@ public class ConfigViewModel : PageViewModelBase
             {
           
                 Log.HelpReport.LogInfo($"RMM mesh agent running on {Environment.MachineName}");
-                IsInstall(true,true,"RMM");
+                SetInstallStatus(true,true,"RMM");
                 AppRMM state = new AppRMM();
                 bool RMMstate = await state.IsRMMagentrunning();
                 if (RMMstate)
@@ -569,7 +569,7 @@ public class ConfigViewModel : PageViewModelBase
             }
             else
             {
-                IsInstall(true, false, "RMM");
+                SetInstallStatus(true, false, "RMM");
                 IsRMMEnable=true;
                 Log.HelpReport.LogInfo("RMM is not activated");
 
@@ -578,7 +578,7 @@ public class ConfigViewModel : PageViewModelBase
         }
         else
         {
-            IsInstall(false,false,"RMM");
+            SetInstallStatus(false,false,"RMM");
             Log.HelpReport.LogInfo("RMM not installing");
         }
 
@@ -628,7 +628,7 @@ public class ConfigViewModel : PageViewModelBase
             }
             else if (!RMMmesh)
             {
-                IsInstall(true, false, "RMM");
+                SetInstallStatus(true, false, "RMM");
                 RMMActivation();
 
             }
@@ -669,7 +669,7 @@ public class ConfigViewModel : PageViewModelBase
                     Log.HelpReport.LogInfo("RMM installation is finished!");
                     IsSASEEnable = true;
                     IsRMMEnable = true;
-                    IsInstall(true, false, "RMM");
+                    SetInstallStatus(true, false, "RMM");
 
                 }
 
@@ -753,7 +753,7 @@ public class ConfigViewModel : PageViewModelBase
     async Task AsyncSASE()
     {
         Log.HelpReport.LogInfo($"SASE running on {Environment.MachineName}");
-        IsInstall(true, false, "SASE");
+        SetInstallStatus(true, false, "SASE");
             IsSASEEnable = true;
             IsSASEbgService = "Transparent";
             IsSASEstatusVisible = false;
@@ -1159,7 +1159,7 @@ public class ConfigViewModel : PageViewModelBase
             
             Firstname = UserModel.FirstName;
             Lastname = UserModel.LastName;
-            Description = UserModel._Description;
+            Description = UserModel.Description;
 
 
             if (ObmeNo.Conn.GetStatus.IsSASEconnect==true)
