@@ -36,8 +36,8 @@ install_build() {
   echo "installed $1 -> $PWD/$dest ($4)"
 }
 
-install_build 002_ObmeNo/src/bin/Debug/net10.0 '\ObmeNo 360 Guard\360Guard\' ObmeNo ObmeNo360Guard.exe
-install_build 001_QuareBex/src/bin/Debug/net10.0 '\ObmeNo 360 Guard\360Guard\Updater\' QuareBex TaltedexUpdate.exe
+install_build ObmeNo/src/bin/Debug/net10.0 '\ObmeNo 360 Guard\360Guard\' ObmeNo ObmeNo360Guard.exe
+install_build QuareBex/src/bin/Debug/net10.0 '\ObmeNo 360 Guard\360Guard\Updater\' QuareBex TaltedexUpdate.exe
 
 ln -sf -- "$root/stubs/RMM/obmeno-rmm-agent-v2.6.2-windows-amd64.exe" '\ObmeNo 360 Guard\360Guard\'
 

@@ -1,5 +1,5 @@
 // Stand-in for the XDR manager (Wazuh server API, normally https://xdr-manager.example:55000/), in the shape
-// 002_ObmeNo/src/SyncApp/Api/XDRapi.cs sends and parses: POST /security/user/authenticate, GET /agents?search=,
+// ObmeNo/src/SyncApp/Api/XDRapi.cs sends and parses: POST /security/user/authenticate, GET /agents?search=,
 // GET /groups?search=, POST /groups, PUT /agents/group, GET /agents/{id}/key.
 // Credential, agents and groups come from "xdr" in the data file; new groups and group assignments are kept in memory.
 // A token expires as the manager's do by default (auth_token_exp_timeout, 900 seconds).
