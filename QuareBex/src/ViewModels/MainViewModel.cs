@@ -282,9 +282,9 @@ public class MainViewModel : ViewModelBase
                     }
                     else
                     {
-                        foreach (string filePath2 in Directory.GetFiles(sourceDir.FullName))
+                        foreach (string sourcePath in Directory.GetFiles(sourceDir.FullName))
                         {
-                            FileInfo sourceFile = new FileInfo(filePath2);
+                            FileInfo sourceFile = new FileInfo(sourcePath);
                             if (File.Exists(Path.Combine(targetDirectory, sourceDir.Name, sourceFile.Name)))
                             {
                                 File.Delete(Path.Combine(targetDirectory, sourceDir.Name, sourceFile.Name));
@@ -299,9 +299,9 @@ public class MainViewModel : ViewModelBase
                 }
 
                 // Copy new files directly to the target directory and overwrite old ones
-                foreach (string filePath3 in Directory.GetFiles(tempDirectory))
+                foreach (string sourcePath in Directory.GetFiles(tempDirectory))
                 {
-                    FileInfo sourceFile = new FileInfo(filePath3);
+                    FileInfo sourceFile = new FileInfo(sourcePath);
                     if (File.Exists(Path.Combine(targetDirectory, sourceFile.Name)))
                     {
                         File.Delete(Path.Combine(targetDirectory, sourceFile.Name));
